@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace Privedor.App;
+
+public partial class MainWindow : Window
+{
+}
