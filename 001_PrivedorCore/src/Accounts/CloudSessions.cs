@@ -3,8 +3,6 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Privedor.Core.Security;
-using Privedor.Core.Routing;
 
 namespace Privedor.Core.Accounts;
 

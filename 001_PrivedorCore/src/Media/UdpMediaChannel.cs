@@ -477,7 +477,8 @@ public sealed class UdpMediaChannel : IDisposable
                 var recovered = Recover(missing);
                 if (recovered is null)
                     return false;
-                payload = recovered;
+                _fragments[missing] = recovered;
+                payload = Assemble();
                 return true;
             }
             return false;
