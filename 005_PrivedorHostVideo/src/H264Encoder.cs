@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using Sdcb.FFmpeg.Codecs;
 using Sdcb.FFmpeg.Raw;
 using Privedor.Core.Video;
 using static Sdcb.FFmpeg.Raw.ffmpeg;

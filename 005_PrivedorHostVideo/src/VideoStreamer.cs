@@ -196,7 +196,7 @@ public sealed class VideoStreamer : IDisposable
                 _bitrate = targetBitrate;
                 var old = _encoder;
                 // The new encoder is built before the old one is disposed. Its frame ids start
-                // again at 0.
+                // again at 0, so UDP frames carry the loop's own count instead.
                 _encoder = new H264Encoder(Width, Height, _fps, _bitrate, _encoderChoice);
                 old.Dispose();
                 forceKeyframe = true;
@@ -208,7 +208,7 @@ public sealed class VideoStreamer : IDisposable
             // Video por UDP si el canal media está activo; si no, por el canal de control.
             if (_udp != null)
             {
-                _udp.SendFrame(1, encoded.FrameId, encoded.Keyframe, encoded.Payload);
+                _udp.SendFrame(1, frameId, encoded.Keyframe, encoded.Payload);
             }
             else
             {
@@ -221,7 +221,7 @@ public sealed class VideoStreamer : IDisposable
                     TimestampMs = encoded.TimestampMs,
                     Payload = Google.Protobuf.ByteString.CopyFrom(encoded.Payload),
                 };
-                await _session.SendAsync(MessageType.VideoFrame, message.ToByteArray(), 0, ct);
+                await _session.SendAsync(MessageType.Video, message.ToByteArray(), 0, ct);
             }
             frameId++;
 
@@ -298,7 +298,7 @@ public sealed class VideoStreamer : IDisposable
 
         // Negative coordinates are clamped to 0 because the message fields are unsigned.
         var cursorMsg = new CursorMessage { Visible = true, X = (uint)Math.Max(0, x), Y = (uint)Math.Max(0, y) };
-        await _session.SendAsync(MessageType.CursorPosition, cursorMsg.ToByteArray(), 0, ct);
+        await _session.SendAsync(MessageType.Cursor, cursorMsg.ToByteArray(), 0, ct);
     }
 
     private static void CropRows(byte[] source, int sourceWidth, byte[] destination, int width, int height)

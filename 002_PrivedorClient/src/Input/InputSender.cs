@@ -49,7 +49,7 @@ public sealed class InputSender
         {
             // Events are sent one at a time in order. Cancelling stops both the read and any send
             // in progress.
-            await _session.SendAsync(MessageType.InputEvent, input.ToByteArray(), cancellationToken: ct);
+            await _session.SendAsync(MessageType.Input, input.ToByteArray(), ct: ct);
         }
     }
 }

@@ -33,10 +33,10 @@ public sealed class MediaReceiver : IDisposable
 
     public void AttachTo(SessionDispatcher dispatcher)
     {
-        dispatcher.On(MessageType.VideoFrame, HandleVideo);
-        dispatcher.On(MessageType.CursorMove, data => CursorMoved?.Invoke(CursorMessage.Parser.ParseFrom(data)));
+        dispatcher.On(MessageType.Video, HandleVideo);
+        dispatcher.On(MessageType.Cursor, data => CursorMoved?.Invoke(CursorMessage.Parser.ParseFrom(data)));
         dispatcher.On(MessageType.CursorShape, data => CursorShapeChanged?.Invoke(CursorShape.Parser.ParseFrom(data)));
-        dispatcher.On(MessageType.AudioFrame, HandleAudio);
+        dispatcher.On(MessageType.Audio, HandleAudio);
     }
 
     /// <summary>

@@ -20,6 +20,55 @@ public sealed class H264Decoder : IDisposable
             throw new InvalidOperationException($"avcodec_open2 falló: {result}");
     }
 
+    private bool _sawSps;
+
+    /// <summary>
+    /// Decodes one access unit. Nothing is decoded before a frame that carries an SPS; when the
+    /// decoder returns several pictures, the last one is kept.
+    /// </summary>
+    public unsafe bool TryDecode(ReadOnlySpan<byte> data, out DecodedVideoFrame? frame)
+    {
+        frame = null;
+        lock (_gate)
+        {
+            if (_context == null || data.IsEmpty)
+                return false;
+            if (!_sawSps && !(_sawSps = ContainsSps(data)))
+                return false;
+
+            var packet = ffmpeg.av_packet_alloc();
+            var picture = ffmpeg.av_frame_alloc();
+            try
+            {
+                fixed (byte* bytes = data)
+                {
+                    packet->data = bytes;
+                    packet->size = data.Length;
+                    if (ffmpeg.avcodec_send_packet(_context, packet) < 0)
+                        return false;
+                }
+
+                while (ffmpeg.avcodec_receive_frame(_context, picture) >= 0)
+                {
+                    int width = picture->width, height = picture->height;
+                    var y = new byte[width * height];
+                    var u = new byte[(width / 2) * (height / 2)];
+                    var v = new byte[u.Length];
+                    CopyPlane(picture->data[0], picture->linesize[0], y, width, height);
+                    CopyPlane(picture->data[1], picture->linesize[1], u, width / 2, height / 2);
+                    CopyPlane(picture->data[2], picture->linesize[2], v, width / 2, height / 2);
+                    frame = new DecodedVideoFrame(width, height, y, u, v);
+                }
+                return frame is not null;
+            }
+            finally
+            {
+                ffmpeg.av_frame_free(&picture);
+                ffmpeg.av_packet_free(&packet);
+            }
+        }
+    }
+
     private static bool ContainsSps(ReadOnlySpan<byte> data)
     {
         // The bound keeps i + 3 within the span for the four-byte start code check. Data shorter
