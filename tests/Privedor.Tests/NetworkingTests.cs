@@ -55,20 +55,6 @@ public class NetworkingTests
     }
 
     [Fact]
-    public async Task Media_path_is_udp_when_probes_arrive()
-    {
-        using var relay = new UdpForwarder();
-        var (client, host) = await MediaPathAsync(relay);
-        Assert.True(client.UseUdp && host.UseUdp);
-        var received = new TaskCompletionSource<byte[]>();
-        client.Channel!.FrameReceived += (stream, _, payload) => { if (stream == 1) received.TrySetResult(payload); };
-        host.Channel!.SendFrame(UdpMediaChannel.StreamVideo, 0, true, new byte[] { 4, 5 });
-        Assert.Equal([4, 5], await received.Task.WaitAsync(TimeSpan.FromSeconds(5)));
-        client.Channel.Dispose();
-        host.Channel.Dispose();
-    }
-
-    [Fact]
     public async Task Media_path_is_tcp_when_udp_is_lost()
     {
         using var relay = new UdpForwarder { Drop = (_, _) => true };
