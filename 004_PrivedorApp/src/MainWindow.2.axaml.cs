@@ -11,23 +11,13 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Google.Protobuf;
 using Privedor.App.Audio;
-using Privedor.Client.Audio;
-using Privedor.Client.Clipboard;
-using Privedor.Client.FileTransfer;
 using Privedor.Client.Input;
 using Privedor.Client.Media;
-using Privedor.Client.Nat;
-using Privedor.Client.Net;
-using Privedor.Client.Relay;
-using Privedor.Client.Updates;
 using Privedor.Core.Accounts;
 using Privedor.Core.Crypto;
-using Privedor.Core.Ids;
-using Privedor.Core.Input;
 using Privedor.Core.Protocol;
 using Privedor.Core.Protocol.Media;
 using Privedor.Core.Protocol.Video;
-using Privedor.Core.Settings;
 using Privedor.Core.Update;
 
 namespace Privedor.App;
@@ -135,12 +125,6 @@ public partial class MainWindow : Window
         AutoStartBox.IsCheckedChanged += (_, _) => SetAutoStart(AutoStartBox.IsChecked == true);
         AutoStartBox.IsChecked = IsAutoStartEnabled();
         AutoHostBox.IsCheckedChanged += (_, _) => SaveSettings();
-        // This reads the value that ApplySettings restored; setting HostToggle raises
-        // IsCheckedChanged, which starts hosting.
-        if (AutoHostBox.IsChecked == true)
-        {
-            HostToggle.IsChecked = true;
-        }
 
         AddressBookBox.SelectionChanged += (_, _) =>
         {
@@ -228,6 +212,14 @@ public partial class MainWindow : Window
                 HostPasswordBox.Text = args[pwIdx + 1];
             }
 
+            HostToggle.IsChecked = true;
+        }
+
+        // This reads the value that ApplySettings restored; setting HostToggle raises
+        // IsCheckedChanged, which starts hosting, so it comes after the relay
+        // and host arguments.
+        if (AutoHostBox.IsChecked == true)
+        {
             HostToggle.IsChecked = true;
         }
     }
@@ -366,52 +358,7 @@ public partial class MainWindow : Window
         var validator = RelayValidator();
         try
         {
-            await Task.Run(async () =>
-            {
-                var connector = UdpConnector();
-                var didIp = await GetPublicDidIpAsync(ct);
-                // NAT punch: si el host envía su pista de red, se intenta
-                // primero una conexión directa con validación híbrida.
-                if (!string.IsNullOrWhiteSpace(PeerHintBox.Text) && didIp != null)
-                {
-                    connector.RequireIdentity(didIp, _relayHost);
-                }
-                _media = await RelayMediaSession.ConnectClientAsync(
-                    connector,
-                    remoteId, _identity.DeviceId, password, Environment.MachineName,
-                    _identity, _trustedDevices, OnFrameDecoded,
-                    message => Dispatcher.UIThread.Post(() => HandleMessage(message)),
-                    connector.RelayCandidate(host, port), PeerHintBox.Text, validator,
-                    OnAudioDecoded, OnCursorMoved, _fileTransfer, _clipboard, OnCursorShape,
-                    ct);
-                _relay = _media.Relay;
-                _session = _media.Session;
-                _udp = connector.AsConnection();
-                // These objects wrap the session that was just created; the earlier _fileTransfer
-                // and _clipboard values were passed to ConnectClientAsync above, before this
-                // reassignment.
-                _inputSender = new RemoteInputSender(new ControlFrameAdapter(_session), _settings.KeyboardLayout);
-                _fileTransfer = new RemoteFileTransfer(_session);
-                _clipboard = new RemoteClipboardSync(_session);
-                _permissions = new RemotePermissionsClient(_session);
-                await _permissions.RequestAsync(((bool)AudioEnabledToggle.IsChecked, (bool)ClipboardEnabledToggle.IsChecked), ct);
-                Dispatcher.UIThread.Post(() =>
-                {
-                    DownloadButton.IsEnabled = true;
-                    UploadButton.IsEnabled = true;
-                    ChatSendButton.IsEnabled = true;
-                    PrivacyToggle.IsEnabled = true;
-                    ShowSession(true);
-                    MonitorBox.IsEnabled = true;
-                    MonitorApplyButton.IsEnabled = true;
-                    SetStatus("Conectado. Cifrado: " + (_relay.Encrypted ? "E2E" : "ninguno"));
-                    BringViewerToFront();
-                });
-                _ = _inputSender.RunAsync(ct);
-                // This await lasts for the whole session; the finally block below runs only once
-                // the media loop ends or is cancelled.
-                await _media.Media.RunAsync(ct);
-            }, ct);
+            await Task.Run(() => ConnectToRemoteAsync(host, port, remoteId, password, validator), ct);
         }
         catch (OperationCanceledException)
         {
@@ -622,7 +569,7 @@ public partial class MainWindow : Window
         {
             Quality = new MediaQuality { Fps = fps, BitrateKbps = bitrate }
         };
-        _session.SendAsync(MessageType.VideoControl, message.ToByteArray());
+        _session.SendAsync(MessageType.MediaControl, message.ToByteArray());
         // The bitrate is in kbps and integer division truncates, so 2_500 is shown as 2 Mbps.
         SetStatus($"Calidad: {fps} fps, {bitrate / 1000} Mbps");
     }

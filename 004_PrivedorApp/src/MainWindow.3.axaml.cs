@@ -5,6 +5,7 @@ using System.Threading;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
@@ -14,6 +15,7 @@ using Privedor.App.Host;
 using Privedor.App.Input;
 using Privedor.Core.Networking;
 using Privedor.Core.Protocol.Input;
+using MouseButton = Privedor.Core.Protocol.Input.MouseButton;
 
 namespace Privedor.App;
 
@@ -23,7 +25,7 @@ public partial class MainWindow : Window
     private void OnPointerMoved(object? sender, PointerEventArgs e)
     {
         var (nx, ny) = Normalize(e.GetPosition(Viewport));
-        _inputSender?.Enqueue(new InputEvent { Kind = InputKind.PointerMove, NormalizedX = nx, NormalizedY = ny });
+        _inputSender?.Enqueue(new InputEvent { Kind = InputKind.MouseMove, NormalizedX = nx, NormalizedY = ny });
     }
 
     private void OnPointerPressed(object? sender, PointerPressedEventArgs e)
@@ -51,7 +53,7 @@ public partial class MainWindow : Window
         // to zero are dropped, but the event is still marked handled.
         int delta = (int)Math.Round(e.Delta.Y);
         if (delta != 0)
-            _inputSender?.Enqueue(new InputEvent { Kind = InputKind.MouseWheel, ScrollDelta = delta });
+            _inputSender?.Enqueue(new InputEvent { Kind = InputKind.MouseScroll, ScrollDelta = delta });
         e.Handled = true;
     }
 
@@ -59,7 +61,7 @@ public partial class MainWindow : Window
     {
         // Keys without a mapping are left unhandled so they keep their normal local behaviour.
         if (!KeyMap.TryMap(e.Key, out ushort vk, out bool extended)) return;
-        _inputSender?.Enqueue(new InputEvent { Kind = InputKind.Key, KeyCode = vk, Extended = extended });
+        _inputSender?.Enqueue(new InputEvent { Kind = InputKind.KeyDown, KeyCode = vk, Extended = extended });
         e.Handled = true;
     }
 
@@ -211,6 +213,13 @@ public partial class MainWindow : Window
             RemoteIdBox.Text = row.Id;
             await ConnectAsync();
         }
+    }
+
+    /// <summary>Adds the history row's device to the favourites, under the row's name.</summary>
+    private async void HistoryFavClick(object? sender, RoutedEventArgs e)
+    {
+        if (sender is Button { DataContext: HistoryRow row })
+            await _account.AddFavoriteAsync(row.Id, row.Name);
     }
 
     private async void OnFavoriteConnectClick(object? sender, RoutedEventArgs e)
@@ -429,7 +438,7 @@ public partial class MainWindow : Window
         // Chat needs an active session; the send is not awaited, and the message is echoed locally
         // before it is confirmed.
         if (text.Length == 0 || _session is null) return;
-        _ = _session.SendAsync(Privedor.Core.Protocol.MessageType.ChatMessage,
+        _ = _session.SendAsync(Privedor.Core.Protocol.MessageType.Chat,
             new Privedor.Core.Protocol.Chat.ChatMessage { Text = text }.ToByteArray());
         AppendChat("< " + text);
         ChatInputBox.Text = string.Empty;
@@ -446,7 +455,7 @@ public partial class MainWindow : Window
     {
         if (_session is null) return;
         bool enabled = PrivacyToggle.IsChecked == true;
-        _ = _session.SendAsync(Privedor.Core.Protocol.MessageType.PrivacyMode,
+        _ = _session.SendAsync(Privedor.Core.Protocol.MessageType.Privacy,
             new Privedor.Core.Protocol.Session.PrivacyMode { Enabled = enabled }.ToByteArray());
     }
 

@@ -17,11 +17,7 @@ using Google.Protobuf;
 using Privedor.App.Clipboard;
 using Privedor.Client.Input;
 using Privedor.Client.Media;
-using Privedor.Client.Rendering;
-using Privedor.Core.Application;
 using Privedor.Core.Crypto;
-using Privedor.Core.Discovery;
-using Privedor.Host.Core.Network;
 using Privedor.Core.FileTransfer;
 using Privedor.Core.Networking;
 using Privedor.Core.Media;
@@ -67,20 +63,20 @@ public partial class MainWindow : Window
             
             SetStatus("Handshake E2E...");
             
-            // `isClient: true` selects the client side of the handshake, and the remote password
-            // is checked there. The 3 s probe decides whether control traffic can use direct UDP.
-            _session = await SessionNegotiation.EstablishSessionAsync(stream, _identity, isClient: true,
-                remotePassword: password,
-                observedRemoteEndpoint: _relay.ObservedPeerEndpoint,
-                udpProbeTimeout: TimeSpan.FromSeconds(3),
-                preferDirectUdpForControl: true,
-                statusCallback: SetStatus,
+            // `isInitiator: true` selects the client side of the handshake, and the remote password
+            // is checked there. The host gets 3 s to offer a direct TCP path before the relay is kept.
+            _session = await SessionNegotiation.EstablishSessionAsync(stream, _identity, isInitiator: true,
+                password: password,
+                peerPublicEndpoint: _relay.ObservedPeerEndpoint,
+                directTimeout: TimeSpan.FromSeconds(3),
+                allowDirect: true,
+                log: SetStatus,
                 ct: ct);
 
             SetStatus("Recibiendo video y audio...");
             var mediaPath = await MediaPathNegotiator.NegotiateAsync(_session, host, port,
-                _identity.DeviceId, isClient: true, timeout: TimeSpan.FromSeconds(3),
-                statusCallback: SetStatus, ct: ct);
+                _identity.DeviceId, isInitiator: true, timeout: TimeSpan.FromSeconds(3),
+                log: SetStatus, ct: ct);
             _udp = mediaPath.Channel;
 
             _inputSender = new InputSender(_session, 512);
@@ -129,7 +125,7 @@ public partial class MainWindow : Window
                 });
             });
 
-            dispatcher.On(MessageType.ChatMessage, data =>
+            dispatcher.On(MessageType.Chat, data =>
             {
                 var chat = ChatMessage.Parser.ParseFrom(data);
                 Dispatcher.UIThread.Post(() => AppendChat($"> {chat.Text}"));
@@ -153,7 +149,7 @@ public partial class MainWindow : Window
                             // `LossPermille` is in thousandths, so 25 means 2.5% loss. Bytes are
                             // converted to kilobits: 250000 bytes gives 250000 * 8 / 1000 = 2000.
                             var fb = new QosFeedback { LossPermille = _udp.LossPermille, ReceiveKbps = (int)(_udp.GetStats().BytesReceived * 8 / 1000) };
-                            await _session.SendAsync(MessageType.QosFeedback, fb.ToByteArray(), cancellationToken: ct);
+                            await _session.SendAsync(MessageType.Qos, fb.ToByteArray(), ct: ct);
                         }
                     }
                 }
@@ -196,6 +192,7 @@ public partial class MainWindow : Window
                 DisconnectButton.IsEnabled = false;
                 ShowSession(false);
             });
+            throw;
         }
     }
 
