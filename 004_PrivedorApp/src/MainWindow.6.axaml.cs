@@ -192,6 +192,10 @@ public partial class MainWindow : Window
                 DisconnectButton.IsEnabled = false;
                 ShowSession(false);
             });
+            // A connection that failed or ended releases its relay link, so the host is not left
+            // waiting on it.
+            _relay?.DisposeAsync();
+            _relay = null;
             throw;
         }
     }

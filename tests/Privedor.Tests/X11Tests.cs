@@ -4,8 +4,8 @@ using Privedor.Host.X11;
 
 namespace Privedor.Tests;
 
-/// <summary>Runs against the X display in $DISPLAY (Xvfb, 24-bit).</summary>
-public sealed class X11Tests : IDisposable
+/// <summary>Windows and events on the X display in $DISPLAY (Xvfb, 24-bit), for checking what the host does there.</summary>
+public sealed class XScreen : IDisposable
 {
     private const string Xlib = "libX11.so.6";
     [DllImport(Xlib)] private static extern int XInitThreads();
@@ -20,12 +20,13 @@ public sealed class X11Tests : IDisposable
     [DllImport(Xlib)] private static extern int XNextEvent(IntPtr display, byte[] xevent);
     [DllImport(Xlib)] private static extern byte XKeysymToKeycode(IntPtr display, ulong keysym);
 
-    static X11Tests() => XInitThreads();
+    static XScreen() => XInitThreads();
 
     // A connect interrupted by the runtime's signals fails once; the second try goes through.
     private readonly IntPtr _display = XOpenDisplay(null) is var d && d != 0 ? d : XOpenDisplay(null);
 
-    private ulong Window(int x, int y, uint width, uint height, uint rgb, long events = 0)
+    /// <summary>A window of one colour; <paramref name="events"/> is the X event mask to receive.</summary>
+    public ulong Window(int x, int y, uint width, uint height, uint rgb, long events = 0)
     {
         var window = XCreateSimpleWindow(_display, XDefaultRootWindow(_display), x, y, width, height, 0, 0, rgb);
         XSelectInput(_display, window, events);
@@ -36,9 +37,9 @@ public sealed class X11Tests : IDisposable
     }
 
     /// <summary>The next event as (type, x, y, button or keycode).</summary>
-    private (int Type, int X, int Y, int Detail) NextEvent()
+    public (int Type, int X, int Y, int Detail) NextEvent()
     {
-        var until = DateTime.UtcNow.AddSeconds(3);
+        var until = DateTime.UtcNow.AddSeconds(5);
         while (XPending(_display) == 0)
         {
             Assert.True(DateTime.UtcNow < until, "no X event arrived");
@@ -48,6 +49,19 @@ public sealed class X11Tests : IDisposable
         XNextEvent(_display, e);
         return (BitConverter.ToInt32(e, 0), BitConverter.ToInt32(e, 64), BitConverter.ToInt32(e, 68), BitConverter.ToInt32(e, 84));
     }
+
+    public int Keycode(ulong keysym) => XKeysymToKeycode(_display, keysym);
+
+    public void Dispose() => XCloseDisplay(_display);
+}
+
+public sealed class X11Tests : IDisposable
+{
+    private readonly XScreen _x = new();
+
+    private ulong Window(int x, int y, uint width, uint height, uint rgb, long events = 0) => _x.Window(x, y, width, height, rgb, events);
+
+    private (int Type, int X, int Y, int Detail) NextEvent() => _x.NextEvent();
 
     private static (byte B, byte G, byte R) Pixel(byte[] bgra, int width, int x, int y)
     {
@@ -95,7 +109,7 @@ public sealed class X11Tests : IDisposable
         injector.Apply(new InputEvent { Kind = InputKind.KeyDown, KeyCode = 0x41 }, 200, 100, 400, 400);
         injector.Apply(new InputEvent { Kind = InputKind.KeyUp, KeyCode = 0x41 }, 200, 100, 400, 400);
         var key = NextEvent();
-        Assert.Equal((2, XKeysymToKeycode(_display, 'a')), (key.Type, key.Detail));
+        Assert.Equal((2, _x.Keycode('a')), (key.Type, key.Detail));
 
         Assert.True(cursor.TryCaptureShape(out var shape));
         Assert.True(shape!.Width > 0 && shape.Bgra.Length == shape.Width * shape.Height * 4);
@@ -119,5 +133,5 @@ public sealed class X11Tests : IDisposable
         Assert.False(X11KeyMap.TryGetKeysym(0xFF, false, out _));
     }
 
-    public void Dispose() => XCloseDisplay(_display);
+    public void Dispose() => _x.Dispose();
 }

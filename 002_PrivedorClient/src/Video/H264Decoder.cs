@@ -124,13 +124,18 @@ public sealed class H264Decoder : IDisposable
 
     public unsafe void Dispose()
     {
-        if (_context != null)
+        // Frames may still be decoding on the UDP receive thread; the gate keeps the context alive
+        // until that call returns.
+        lock (_gate)
         {
-            // avcodec_free_context takes the address of a local pointer and nulls that local, so
-            // the field is cleared on its own.
-            var context = _context;
-            ffmpeg.avcodec_free_context(&context);
-            _context = null;
+            if (_context != null)
+            {
+                // avcodec_free_context takes the address of a local pointer and nulls that local, so
+                // the field is cleared on its own.
+                var context = _context;
+                ffmpeg.avcodec_free_context(&context);
+                _context = null;
+            }
         }
     }
 }

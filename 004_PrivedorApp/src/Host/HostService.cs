@@ -137,7 +137,8 @@ public sealed class HostService
         streamer = new VideoStreamer(session, 30, DefaultBitrate, new X11ScreenCapturer(monitors[0]), udp, _log,
             capturerFactory: X11ScreenCapturer.ForMonitor, cursor: cursor);
         using var injector = new X11InputInjector();
-        var bitrate = new BitrateControl(streamer, DefaultBitrate);
+        var bitrate = new BitrateControl(streamer.SetQuality, streamer.SetBitrate, DefaultBitrate);
+        streamer.PrivacyStateChanged += on => _log(on ? "Privacidad activada" : "Privacidad desactivada");
 
         var dispatcher = new SessionDispatcher(session);
         dispatcher.On(MessageType.Input, data =>
@@ -167,7 +168,9 @@ public sealed class HostService
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads"), permissions, _log);
         files.AttachTo(dispatcher);
 
-        var tasks = new List<Task> { dispatcher.RunAsync(sct), streamer.RunAsync(sct) };
+        // The streamer's loop runs back to back when frames take longer than their interval, so it
+        // gets a task of its own.
+        var tasks = new List<Task> { dispatcher.RunAsync(sct), Task.Run(() => streamer.RunAsync(sct), sct) };
         var window = (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow;
         if (permissions.AllowClipboard && window is not null)
         {
@@ -262,7 +265,7 @@ public sealed class HostService
     /// The bitrate the client asked for is the ceiling; loss reported over UDP lowers the encoder's
     /// bitrate by a quarter, and two seconds without new loss raise it back a quarter at a time.
     /// </summary>
-    private sealed class BitrateControl(VideoStreamer streamer, long ceiling)
+    internal sealed class BitrateControl(Action<int, long> setQuality, Action<long> setBitrate, long ceiling)
     {
         private long _ceiling = ceiling;
         private long _current = ceiling;
@@ -271,7 +274,7 @@ public sealed class HostService
 
         public void SetQuality(int fps, long bitrate)
         {
-            streamer.SetQuality(fps, bitrate);
+            setQuality(fps, bitrate);
             if (bitrate > 0)
                 _ceiling = _current = bitrate;
         }
@@ -295,7 +298,7 @@ public sealed class HostService
             if (target == _current)
                 return;
             _current = target;
-            streamer.SetBitrate(target);
+            setBitrate(target);
         }
     }
 }
