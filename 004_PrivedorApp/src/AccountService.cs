@@ -108,6 +108,7 @@ internal sealed class AccountService
         Url = string.Empty;
         Favorites.Clear();
         History.Clear();
+        Devices.Clear();
         // Save now writes an empty Url, and Load rejects an empty Url, so the next launch starts
         // signed out.
         Save();

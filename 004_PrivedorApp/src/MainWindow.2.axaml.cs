@@ -2,6 +2,7 @@ using System.Runtime.InteropServices;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Documents;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
@@ -133,6 +134,12 @@ public partial class MainWindow : Window
                 RemoteIdBox.Text = _account.Favorites[AddressBookBox.SelectedIndex].DeviceId;
             }
         };
+        // Each list shows its rows through the view built in code, which carries the row's buttons.
+        HistoryList.ItemTemplate = new FuncDataTemplate<HistoryRow>((_, _) => CreateHistoryItemView());
+        RecentList.ItemsPanel = new FuncTemplate<Panel?>(BuildFavoriteListPanel);
+        RecentList.ItemTemplate = new FuncDataTemplate<FavoriteRow>((_, _) => BuildFavoriteCard());
+        DeviceList.ItemsPanel = new FuncTemplate<Panel?>(BuildDeviceListPanel);
+        DeviceList.ItemTemplate = new FuncDataTemplate<DeviceRow>((_, _) => BuildDeviceCard());
         RefreshAccountViews();
         _ = RestoreAndRegisterAsync();
 

@@ -245,7 +245,6 @@ public partial class MainWindow : Window
             Content = "↗  Conectar",
             VerticalAlignment = VerticalAlignment.Center
         };
-        Grid.SetColumn(connectButton, 1);
         // If the `PrimaryButton` theme is not found, the button keeps the default theme.
         if (this.TryFindResource("PrimaryButton", out var theme) && theme is ControlTheme controlTheme)
         {
@@ -254,7 +253,14 @@ public partial class MainWindow : Window
         // The click handler gets the item through the button, so it works for every generated
         // view.
         connectButton.Click += OnHistoryConnectClick;
-        grid.Children.Add(connectButton);
+
+        var favoriteButton = new Button { Content = "Favorito", Margin = new Thickness(6, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
+        if (this.TryFindResource("SecondaryButton", out var secondary) && secondary is ControlTheme secondaryTheme)
+            favoriteButton.Theme = secondaryTheme;
+        favoriteButton.Click += HistoryFavClick;
+        var buttons = new StackPanel { Orientation = Orientation.Horizontal, Children = { connectButton, favoriteButton } };
+        Grid.SetColumn(buttons, 1);
+        grid.Children.Add(buttons);
 
         return border;
     }

@@ -4,6 +4,7 @@ using Avalonia.Headless;
 using Avalonia.Threading;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
+using Avalonia.VisualTree;
 using Privedor.App;
 using Privedor.App.Host;
 using Privedor.Core.Crypto;
@@ -59,6 +60,23 @@ public static class AppHarness
         => (T)target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(target)!;
 
     public static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    /// <summary>The button with this text in one list's rows, once the list's section is shown.</summary>
+    public static Button RowButton(ItemsControl list, object row, string text)
+    {
+        Avalonia.LogicalTree.LogicalExtensions.FindLogicalAncestorOfType<Window>(list)!.UpdateLayout();
+        return list.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.DataContext, row) && (string?)b.Content == text);
+    }
+
+    /// <summary>Creates an account from the window's Usuario section (the service asks no code).</summary>
+    public static async Task SignUpAsync(MainWindow window, string user)
+    {
+        window.UsernameBox.Text = user;
+        window.EmailBox.Text = user + "@example.com";
+        window.UserPasswordBox.Text = "clave";
+        Click(window.RegisterButton);
+        await Until(() => window.AccountCard.IsVisible && window.AccountInfoText.Text == user);
+    }
 
     /// <summary>Lets the UI thread run until the condition holds.</summary>
     public static async Task Until(Func<bool> condition, int seconds = 15)
