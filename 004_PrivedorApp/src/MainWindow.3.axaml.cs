@@ -110,10 +110,10 @@ public partial class MainWindow : Window
     /// Only a 9-character ID is split into three groups of three, e.g. "123456789" becomes "123 456
     /// 789"; any other length is shown unchanged.
     /// </summary>
-    private static string FormatId(string id) =>
+    internal static string FormatId(string id) =>
         id.Length == 9 ? $"{id[..3]} {id[3..6]} {id[6..]}" : id;
 
-    private static string GeneratePassword(int length)
+    internal static string GeneratePassword(int length)
     {
         // The alphabet leaves out I, O, 0 and 1, which are easily confused when read aloud or
         // typed.
