@@ -596,7 +596,10 @@ public partial class MainWindow : Window
         // socket are disposed under them.
         _cts?.Cancel();
         _media?.Dispose();
-        _session?.Dispose();
+        // Bye tells the host the session is over, which it would not see on a direct connection
+        // (that socket is left to the collector); the session is released once it is sent.
+        var session = _session;
+        session?.SendAsync(MessageType.Bye, []).ContinueWith(_ => session.Dispose());
         _audioPlayer?.Dispose();
         _udp?.Dispose();
         // DisposeAsync is not awaited, so the relay may still be closing when the fields are

@@ -125,6 +125,8 @@ public partial class MainWindow : Window
                 });
             });
 
+            dispatcher.On(MessageType.Bye, _ => Dispatcher.UIThread.Post(Disconnect));
+
             dispatcher.On(MessageType.Chat, data =>
             {
                 var chat = ChatMessage.Parser.ParseFrom(data);

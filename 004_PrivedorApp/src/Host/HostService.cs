@@ -153,6 +153,7 @@ public sealed class HostService
                 bitrate.SetQuality(message.Quality.Fps, message.Quality.BitrateKbps * 1000L);
         });
         dispatcher.On(MessageType.Qos, data => bitrate.OnFeedback(QosFeedback.Parser.ParseFrom(data)));
+        dispatcher.On(MessageType.Bye, _ => sessionCts.Cancel());
         dispatcher.On(MessageType.MonitorSwitch, data => streamer.SwitchMonitor(MonitorSwitch.Parser.ParseFrom(data).Index));
         dispatcher.On(MessageType.Privacy, data =>
         {
@@ -190,6 +191,9 @@ public sealed class HostService
         {
             sessionCts.Cancel();
             try { await Task.WhenAll(tasks); } catch { }
+            // Stopping the host ends the client's session too.
+            if (ct.IsCancellationRequested)
+                try { await session.SendAsync(MessageType.Bye, []).WaitAsync(TimeSpan.FromSeconds(1)); } catch { }
             streamer.Dispose();
             udp?.Dispose();
             _log("Sesión terminada");
