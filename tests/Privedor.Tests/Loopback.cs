@@ -45,6 +45,13 @@ public sealed class UdpForwarder : IDisposable
     public Func<int, byte[], bool> Drop { get; set; } = (_, _) => false;
     public int Port => ((IPEndPoint)_udp.Client.LocalEndPoint!).Port;
 
+    /// <summary>Waits until both devices have said hello.</summary>
+    public async Task BothRegisteredAsync()
+    {
+        while (_devices.Count < 2)
+            await Task.Delay(10);
+    }
+
     public UdpForwarder() => _ = Task.Run(LoopAsync);
 
     private async Task LoopAsync()

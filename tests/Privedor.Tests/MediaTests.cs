@@ -223,7 +223,7 @@ public class MediaTests
         using var host = new UdpMediaChannel("127.0.0.1", relay.Port, "2", k1, k2);
         using var client = new UdpMediaChannel("127.0.0.1", relay.Port, "1", k2, k1);
         receiver.AttachUdp(client);
-        await Task.Delay(200);
+        await relay.BothRegisteredAsync();
         host.SendFrame(UdpMediaChannel.StreamAudio, 10, false, Opus(500));
         host.SendFrame(UdpMediaChannel.StreamAudio, 13, false, Opus(500));
         // Frame 10, then after the wait two concealed frames and frame 13.

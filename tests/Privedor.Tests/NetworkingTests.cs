@@ -79,7 +79,7 @@ public class NetworkingTests
         var (a, b) = ChannelPair(relay);
         using var _a = a;
         using var _b = b;
-        await Task.Delay(200);
+        await relay.BothRegisteredAsync();
         var got = new System.Collections.Concurrent.BlockingCollection<(uint Id, byte[] Data)>();
         b.FrameReceived += (_, id, data) => got.Add((id, data));
         var big = RandomNumberGenerator.GetBytes(4000);
