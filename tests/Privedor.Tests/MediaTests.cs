@@ -25,9 +25,7 @@ public sealed class SolidScreen(int width, int height, int left = 0) : IScreenCa
 
     public bool TryCapture(out byte[] bgra)
     {
-        bgra = new byte[width * height * 4];
-        for (var i = 0; i < bgra.Length; i += 4)
-            (bgra[i], bgra[i + 1], bgra[i + 2], bgra[i + 3]) = (Blue, Green, Red, 255);
+        bgra = MediaTests.Solid(width, height, Blue, Green, Red);
         return true;
     }
 
@@ -53,7 +51,7 @@ public sealed class FixedCursor : ICursorProvider
 
 public class MediaTests
 {
-    private static byte[] Solid(int width, int height, byte b, byte g, byte r)
+    internal static byte[] Solid(int width, int height, byte b, byte g, byte r)
     {
         var bgra = new byte[width * height * 4];
         for (var i = 0; i < bgra.Length; i += 4)
