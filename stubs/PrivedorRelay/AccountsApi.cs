@@ -1,3 +1,4 @@
+// Stand-in for Privedor's accounts server (this repo does not have it): the REST API, in memory.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Security.Cryptography;

@@ -1,3 +1,4 @@
+// Stand-in for Privedor's relay server (this repo does not have it): pairing, piping and UDP forwarding.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Security;

@@ -1,3 +1,4 @@
+// Stand-in for Privedor's relay and accounts servers: starts both with one self-signed certificate.
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;

@@ -207,13 +207,14 @@ public class MediaTests
         var pcm = new System.Collections.Concurrent.BlockingCollection<AudioPcm>();
         receiver.AudioDecoded += pcm.Add;
 
+        // 44.1 kHz is not an Opus rate: that frame is dropped and the next one plays.
+        await h.SendAsync(MessageType.Audio, new AudioFrame { SampleRate = 44100, Channels = 2, FrameSamples = 960 }.ToByteArray());
         await h.SendAsync(MessageType.Audio, new AudioFrame
         {
             SampleRate = 48000, Channels = 2, FrameSamples = 960, Payload = ByteString.CopyFrom(Opus(1000))
         }.ToByteArray());
         Assert.True(pcm.TryTake(out var tcp, 5000));
         Assert.Equal((48000, 2, 1920), (tcp.SampleRate, tcp.Channels, tcp.Samples.Length));
-        await h.SendAsync(MessageType.Audio, new AudioFrame { SampleRate = 44100, Channels = 2, FrameSamples = 960 }.ToByteArray());
 
         using var relay = new UdpForwarder();
         var (k1, k2) = (new byte[32], new byte[32]);

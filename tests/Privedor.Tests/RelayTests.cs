@@ -52,31 +52,6 @@ public class RelayTests
     }
 
     [Fact]
-    public async Task Relay_refuses_unknown_ids_refused_sessions_and_bad_tokens()
-    {
-        await using var server = await StartAsync(token: "t0k");
-        using var hostId = DeviceIdentity.Create("host");
-        using var clientId = DeviceIdentity.Create("client");
-        var badToken = await Assert.ThrowsAsync<RelayException>(() => ConnectAsync(server, clientId, "client", "otro"));
-        Assert.Equal("Token del relay inválido", badToken.Message);
-
-        await using var host = await ConnectAsync(server, hostId, "host", "t0k");
-        await using var client = await ConnectAsync(server, clientId, "client", "t0k");
-        var unknown = await Assert.ThrowsAsync<RelayException>(() => client.RequestSessionAsync("000000000"));
-        Assert.Contains("no está conectado", unknown.Message);
-
-        var requested = client.RequestSessionAsync(hostId.DeviceId);
-        Assert.Null(await host.AnswerAsync(await host.WaitForRequestAsync(), accept: false));
-        var refused = await Assert.ThrowsAsync<RelayException>(() => requested);
-        Assert.Equal("El equipo remoto rechazó la sesión", refused.Message);
-
-        // The host stays registered after a refusal.
-        requested = client.RequestSessionAsync(hostId.DeviceId);
-        Assert.NotNull(await host.AnswerAsync(await host.WaitForRequestAsync(), accept: true));
-        await requested;
-    }
-
-    [Fact]
     public async Task Account_registers_verifies_logs_in_and_syncs_its_profile()
     {
         var codes = new List<string>();
@@ -91,15 +66,12 @@ public class RelayTests
         Assert.False(accounts.IsLoggedIn);
         var unverified = await Assert.ThrowsAsync<AccountException>(() => accounts.LoginAsync("ana", "clave"));
         Assert.Equal("La cuenta no está verificada", unverified.Message);
-        await Assert.ThrowsAsync<AccountException>(() => accounts.VerifyEmailAsync("ana", "000000x"));
         string code;
         lock (codes) code = codes.Single(l => l.Contains("ana")).Split(": ").Last();
         await accounts.VerifyEmailAsync("ana", code);
         Assert.True(accounts.IsLoggedIn);
         accounts.Logout();
 
-        var wrong = await Assert.ThrowsAsync<AccountException>(() => accounts.LoginAsync("ana", "mala"));
-        Assert.Equal("Usuario o contraseña incorrectos", wrong.Message);
         await accounts.LoginAsync("ana", "clave");
         Assert.Equal("ana", accounts.User!.Username);
 

@@ -38,7 +38,7 @@ public sealed class X11InputInjector : IDisposable
                     break;
                 case InputKind.KeyDown:
                 case InputKind.KeyUp:
-                    if (!X11KeyMap.TryGetKeysym((ushort)input.KeyCode, input.Extended, out var keysym))
+                    if (!X11KeyMap.TryGetKeysym((ushort)input.KeyCode, out var keysym))
                         return;
                     var keycode = X11Native.XKeysymToKeycode(_display, keysym);
                     if (keycode == 0)

@@ -1,14 +1,13 @@
 namespace Privedor.Host.X11;
 
 /// <summary>
-/// Windows virtual-key codes, as the client sends them, to X keysyms. The extended flag picks the
-/// right-hand Ctrl and Alt and the keypad Enter.
+/// Windows virtual-key codes, as the client sends them, to X keysyms.
 /// </summary>
 public static class X11KeyMap
 {
     private static readonly Dictionary<ushort, ulong> Fixed = new()
     {
-        [0x08] = 0xFF08, [0x09] = 0xFF09, [0x0D] = 0xFF0D, [0x10] = 0xFFE1, [0x11] = 0xFFE3, [0x12] = 0xFFE9,
+        [0x08] = 0xFF08, [0x09] = 0xFF09, [0x0D] = 0xFF0D,
         [0x13] = 0xFF13, [0x14] = 0xFFE5, [0x1B] = 0xFF1B, [0x20] = 0x0020, [0x21] = 0xFF55, [0x22] = 0xFF56,
         [0x23] = 0xFF57, [0x24] = 0xFF50, [0x25] = 0xFF51, [0x26] = 0xFF52, [0x27] = 0xFF53, [0x28] = 0xFF54,
         [0x2C] = 0xFF61, [0x2D] = 0xFF63, [0x2E] = 0xFFFF, [0x5B] = 0xFFEB, [0x5C] = 0xFFEC, [0x5D] = 0xFF67,
@@ -19,7 +18,7 @@ public static class X11KeyMap
         [0xE2] = '<',
     };
 
-    public static bool TryGetKeysym(ushort vk, bool extended, out ulong keysym)
+    public static bool TryGetKeysym(ushort vk, out ulong keysym)
     {
         keysym = vk switch
         {
@@ -27,9 +26,6 @@ public static class X11KeyMap
             >= 0x30 and <= 0x39 => vk,                   // 0-9
             >= 0x60 and <= 0x69 => 0xFFB0u + vk - 0x60u, // keypad 0-9
             >= 0x70 and <= 0x87 => 0xFFBEu + vk - 0x70u, // F1-F24
-            0x0D when extended => 0xFF8D,                // keypad Enter
-            0x11 when extended => 0xFFE4,                // right Ctrl
-            0x12 when extended => 0xFFEA,                // right Alt
             _ => Fixed.GetValueOrDefault(vk),
         };
         return keysym != 0;

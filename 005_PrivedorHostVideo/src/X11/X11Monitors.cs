@@ -5,7 +5,7 @@ namespace Privedor.Host.X11;
 public sealed record X11Monitor(string Name, int Left, int Top, int Width, int Height);
 
 /// <summary>
-/// The monitors as X reports them: RandR monitors, else Xinerama screens, else the whole screen.
+/// The monitors as X reports them: RandR monitors, else the whole screen.
 /// </summary>
 public static class X11Monitors
 {
@@ -15,8 +15,6 @@ public static class X11Monitors
         try
         {
             var monitors = RandR(display);
-            if (monitors.Count <= 1 && X11Native.XineramaIsActive(display))
-                monitors = Xinerama(display);
             if (monitors.Count == 0)
             {
                 var screen = X11Native.XDefaultScreen(display);
@@ -47,22 +45,6 @@ public static class X11Monitors
             list.Add(new X11Monitor(name, Marshal.ReadInt32(m, 20), Marshal.ReadInt32(m, 24), Marshal.ReadInt32(m, 28), Marshal.ReadInt32(m, 32)));
         }
         X11Native.XRRFreeMonitors(info);
-        return list;
-    }
-
-    private static List<X11Monitor> Xinerama(IntPtr display)
-    {
-        var list = new List<X11Monitor>();
-        // XineramaScreenInfo: int screen_number; short x_org, y_org, width, height: 12 bytes.
-        var info = X11Native.XineramaQueryScreens(display, out var count);
-        if (info == IntPtr.Zero)
-            return list;
-        for (var i = 0; i < count; i++)
-        {
-            var s = info + i * 12;
-            list.Add(new X11Monitor($"Pantalla {i + 1}", Marshal.ReadInt16(s, 4), Marshal.ReadInt16(s, 6), Marshal.ReadInt16(s, 8), Marshal.ReadInt16(s, 10)));
-        }
-        X11Native.XFree(info);
         return list;
     }
 }

@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 
 namespace Privedor.Host.X11;
 
-/// <summary>The Xlib, RandR, Xinerama, XFixes and XTest calls the host's devices use.</summary>
+/// <summary>The Xlib, RandR, XFixes and XTest calls the host's devices use.</summary>
 internal static class X11Native
 {
     private const string Xlib = "libX11.so.6";
@@ -33,8 +33,6 @@ internal static class X11Native
 
     [DllImport("libXrandr.so.2")] public static extern IntPtr XRRGetMonitors(IntPtr display, ulong window, bool active, out int count);
     [DllImport("libXrandr.so.2")] public static extern void XRRFreeMonitors(IntPtr monitors);
-    [DllImport("libXinerama.so.1")] public static extern bool XineramaIsActive(IntPtr display);
-    [DllImport("libXinerama.so.1")] public static extern IntPtr XineramaQueryScreens(IntPtr display, out int count);
     [DllImport("libXfixes.so.3")] public static extern IntPtr XFixesGetCursorImage(IntPtr display);
     [DllImport("libXtst.so.6")] public static extern int XTestFakeMotionEvent(IntPtr display, int screen, int x, int y, ulong delay);
     [DllImport("libXtst.so.6")] public static extern int XTestFakeButtonEvent(IntPtr display, uint button, bool press, ulong delay);
