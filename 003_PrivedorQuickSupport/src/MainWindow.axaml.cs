@@ -33,7 +33,12 @@ public partial class MainWindow : Window
         PasswordBox.Text = Privedor.App.MainWindow.GeneratePassword(8);
         ReadRelayArguments(Environment.GetCommandLineArgs());
 
-        _host = new HostService(_identity, line => Dispatcher.UIThread.Post(() => LogBox.Text += line + "\n"));
+        _host = new HostService(_identity, line => Dispatcher.UIThread.Post(() =>
+        {
+            LogBox.Text += line + "\n";
+            // The caret at the end keeps the newest line in view.
+            LogBox.CaretIndex = LogBox.Text.Length;
+        }));
         _host.SessionRequested += ConfirmAsync;
         _host.SessionStarted += () => Dispatcher.UIThread.Post(() => SetStatus("Sesión remota activa", "SuccessBrush"));
         _host.SessionEnded += () => Dispatcher.UIThread.Post(() => SetStatus("Sesión terminada. Esperando conexión...", "WarningBrush"));
@@ -76,6 +81,8 @@ public partial class MainWindow : Window
         {
             var prompt = new SessionPromptWindow(request.RequesterId, request.RequesterName);
             prompt.SetOwner(this);
+            // QuickSupport keeps no trusted devices, so there is nothing to trust.
+            prompt.TrustButton.IsVisible = false;
             prompt.Show();
             answer.TrySetResult(await prompt.Result != SessionDecision.Reject);
         });

@@ -347,7 +347,8 @@ public partial class MainWindow : Window
     {
         var host = _relayHost;
         var port = _relayPort;
-        var remoteId = (RemoteIdBox.Text ?? string.Empty).Trim();
+        // The ID is shown and copied in groups ("123 456 789"); the relay knows it without spaces.
+        var remoteId = (RemoteIdBox.Text ?? string.Empty).Replace(" ", string.Empty);
         var password = string.IsNullOrEmpty(PasswordBox.Text) ? null : PasswordBox.Text;
         if (remoteId.Length == 0)
         {

@@ -520,8 +520,16 @@ public partial class MainWindow : Window
         {
             SetStatus("Sesión de host activa. Mi ID: " + _identity.DeviceId);
             UpdateTray(true);
+            // The host log and the client's chat show in the chat window.
+            _chatWindow?.Show();
         });
-        _hostService.SessionEnded += () => Dispatcher.UIThread.Post(() => UpdateTray(false));
+        _hostService.SessionEnded += () => Dispatcher.UIThread.Post(() =>
+        {
+            // Unticking hosting ends the session too, and keeps its own status.
+            if (HostToggle.IsChecked == true)
+                SetStatus($"Host a la escucha en {relayHost}:{relayPort}. Mi ID: {_identity.DeviceId}");
+            UpdateTray(false);
+        });
         _hostService.SessionRequested += PromptSessionAsync;
         _hostService.Start(new HostService.Config(
             relayHost, relayPort, HostPasswordBox.Text ?? string.Empty,

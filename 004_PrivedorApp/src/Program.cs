@@ -68,6 +68,8 @@ class Program
         {
             if (System.IO.File.Exists(pending) && System.IO.File.Exists(target))
             {
+                // The update takes the program's Unix file mode, so it stays executable.
+                var mode = OperatingSystem.IsWindows() ? default : System.IO.File.GetUnixFileMode(target);
                 try
                 {
                     System.IO.File.Replace(pending, target, null, true);
@@ -78,6 +80,8 @@ class Program
                     // backup.
                     System.IO.File.Move(pending, target, true);
                 }
+                if (!OperatingSystem.IsWindows())
+                    System.IO.File.SetUnixFileMode(target, mode);
             }
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(target) { UseShellExecute = true });
         }

@@ -126,7 +126,8 @@ public sealed class VideoStreamer : IDisposable
         while (!ct.IsCancellationRequested)
         {
             // Control remoto: el cliente pidio un monitor distinto.
-            var pendingMonitor = Interlocked.Exchange(ref _pendingMonitor, -1);
+            // While private the switch waits: the frozen frame has the old monitor's size.
+            var pendingMonitor = _privacy ? -1 : Interlocked.Exchange(ref _pendingMonitor, -1);
             // The monitor switch runs first so that the rest of this pass uses the new dimensions.
             if (pendingMonitor >= 0)
             {

@@ -111,7 +111,7 @@ public static class AccountsApi
         app.MapPost("/api/history", (HttpContext http, HistoryRequest request) =>
         {
             if (Caller(http) is not { } account) return Unauthorized();
-            lock (account) account.History.Add(request.Record);
+            lock (account) account.History.Insert(0, request.Record); // newest first
             return Results.Ok();
         });
 

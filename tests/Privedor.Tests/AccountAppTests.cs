@@ -74,6 +74,11 @@ public class AccountAppTests
         s.Client.RemoteIdBox.Text = "";
         Click(RowButton(s.Client.HistoryList, row, "↗  Conectar"));
         await Until(() => Get<int>(s.Client, "_remoteWidth") > 0);
+        Click(s.Client.DisconnectButton);
+        await Until(() => s.Client.HistoryList.ItemCount == 2 && s.HostListening);
+        // The service keeps the app's order, newest first, so a refresh does not flip the list.
+        var history = Get<AccountService>(s.Client, "_account").History.Select(h => h.Id).ToList();
+        Assert.Equal(history, (await ServerProfileAsync(s.Server, "ana")).History.Select(h => h.Id));
     }
 
     [AvaloniaFact]

@@ -68,6 +68,15 @@ public static class AppHarness
         return list.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.DataContext, row) && (string?)b.Content == text);
     }
 
+    /// <summary>Whether the control lies wholly inside its window.</summary>
+    public static bool InsideWindow(Control control)
+    {
+        var window = TopLevel.GetTopLevel(control)!;
+        window.UpdateLayout();
+        return control.TranslatePoint(new Point(control.Bounds.Width, control.Bounds.Height), window) is { } corner
+            && corner.X <= window.Bounds.Width && corner.Y <= window.Bounds.Height;
+    }
+
     /// <summary>Creates an account from the window's Usuario section (the service asks no code).</summary>
     public static async Task SignUpAsync(MainWindow window, string user)
     {
@@ -119,7 +128,8 @@ public sealed class AppSession : IAsyncDisposable
     /// <summary>Asks for the host from the client window; waits for the first picture unless told not to.</summary>
     public async Task ConnectAsync(string password = Password, bool waitForPicture = true)
     {
-        Client.RemoteIdBox.Text = HostId;
+        // As the window shows and copies it: grouped.
+        Client.RemoteIdBox.Text = MainWindow.FormatId(HostId);
         Client.PasswordBox.Text = password;
         AppHarness.Click(Client.ConnectButton);
         if (waitForPicture)

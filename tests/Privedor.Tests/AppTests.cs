@@ -46,11 +46,14 @@ public class AppTests
         await Until(() => s.HostLog.Contains("Sesión iniciada") && s.Client.CursorImage.IsVisible);
         s.Client.ShowCursorToggle.IsChecked = false;
         Assert.False(s.Client.CursorImage.IsVisible);
+        Assert.True(InsideWindow(s.Client.OpenFilesButton) && InsideWindow(s.Client.DisconnectButton));
+        Assert.StartsWith("Sesión de host activa", s.Host.StatusText.Text);
 
         Click(s.Client.DisconnectButton);
         await Until(() => s.Client.DashboardPanel.IsVisible && s.Client.ConnectButton.IsEnabled);
         Assert.False(Get<HostWindow>(s.Client, "_sessionWindow").IsVisible);
         await Until(() => s.HostListening && s.HostLog.Contains("Sesión terminada"));
+        await Until(() => s.Host.StatusText.Text!.StartsWith("Host a la escucha"));
     }
 
     [AvaloniaFact]
@@ -150,6 +153,8 @@ public class AppSessionToolTests
         s.Client.ChatInputBox.Text = "hola";
         s.Client.ChatInputBox.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
         await Until(() => s.HostLog.Contains("Chat: hola"));
+        // The host reads it in its chat window, shown when the session started.
+        Assert.True(Get<HostWindow>(s.Host, "_chatWindow").IsVisible);
         Assert.Contains("< hola", s.Client.ChatOutputBox.Text);
         Assert.Equal("", s.Client.ChatInputBox.Text);
         s.Client.ChatInputBox.Text = "adiós";
@@ -161,8 +166,10 @@ public class AppSessionToolTests
     public async Task Files_download_a_remote_path_into_downloads_and_an_empty_path_is_refused()
     {
         await using var s = await AppSession.StartAsync();
+        Click(s.Client.OpenFilesButton);
         Click(s.Client.DownloadButton);
         Assert.Equal("Indica la ruta remota", s.Client.FileStatusText.Text);
+        Assert.True(InsideWindow(s.Client.UploadButton) && InsideWindow(s.Client.FileStatusText));
         var remote = Path.Combine(NewFolder(), "informe.txt");
         File.WriteAllText(remote, "contenido");
         s.Client.RemoteFileBox.Text = remote;
@@ -291,8 +298,9 @@ public class AppWindowTests
         var dir = NewFolder();
         string pending = Path.Combine(dir, "Privedor.upd"), target = Path.Combine(dir, "Privedor"), marker = Path.Combine(dir, "started");
         File.WriteAllText(pending, $"#!/bin/sh\ntouch '{marker}'\n");
-        File.SetUnixFileMode(pending, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         File.WriteAllText(target, "old");
+        // The pending file is written without the execute bit; the program keeps its own.
+        File.SetUnixFileMode(target, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         using var process = System.Diagnostics.Process.Start("dotnet", [typeof(MainWindow).Assembly.Location, "--apply-update", pending, target]);
         await process.WaitForExitAsync();
         Assert.StartsWith("#!/bin/sh", File.ReadAllText(target));

@@ -150,14 +150,14 @@ public class MediaTests
         await Task.Delay(300);
         screen.Red = 0;
         screen.Green = 250;
+        // A monitor switch asked for while private waits until privacy ends.
+        streamer.SwitchMonitor(1);
         await Task.Delay(500);
         var frozen = await NextFrameAsync(receiver, _ => true);
-        Assert.True(frozen.Bgra[2] > 200 && frozen.Bgra[1] < 100);
-        streamer.SetPrivacy(false);
-        await NextFrameAsync(receiver, f => f.Bgra[1] > 200);
+        Assert.True(frozen.Width == 64 && frozen.Bgra[2] > 200 && frozen.Bgra[1] < 100);
 
         streamer.SetQuality(15, 300_000);
-        streamer.SwitchMonitor(1);
+        streamer.SetPrivacy(false);
         var blue = await NextFrameAsync(receiver, f => f.Width == 32 && f.Bgra[0] > 200);
         Assert.Equal(32, blue.Height);
         Assert.Equal(64, streamer.Left);

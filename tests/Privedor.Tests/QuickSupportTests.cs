@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using Privedor.App;
 using Privedor.App.Host;
 using Privedor.Core.Crypto;
@@ -32,12 +33,20 @@ public class QuickSupportTests
         client.PasswordBox.Text = qs.PasswordBox.Text;
         Click(client.ConnectButton);
         await Until(() => prompts.Count == 1);
-        Click(prompts[0].AcceptButton);
+        Click(prompts[0].RejectButton);
+        await Until(() => client.StatusText.Text == "Error: El equipo remoto rechazó la sesión" && host.IsListening);
+        Click(client.ConnectButton);
+        await Until(() => prompts.Count == 2);
+        Assert.False(prompts[1].TrustButton.IsVisible);
+        Click(prompts[1].AcceptButton);
         await Until(() => Get<int>(client, "_remoteWidth") > 0 && qs.StatusText.Text == "Sesión remota activa");
         Assert.Contains("Sesión iniciada", qs.LogBox.Text);
 
         Click(client.DisconnectButton);
         await Until(() => client.ConnectButton.IsEnabled && host.IsListening);
+        // The log keeps its newest line in view once it outgrows its box.
+        var log = qs.LogBox.GetVisualDescendants().OfType<ScrollViewer>().Single();
+        await Until(() => log.Extent.Height > log.Viewport.Height && log.Offset.Y + log.Viewport.Height >= log.Extent.Height - 1);
         qs.Close();
         Assert.False(host.IsListening);
         await Task.Delay(300);

@@ -60,8 +60,10 @@ public class UpdateTests
 
         var app = Path.Combine(dir, "Privedor");
         await File.WriteAllTextAsync(app, "vieja");
+        File.SetUnixFileMode(app, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         Assert.Equal(UpdateService.UpdateApplyResult.Applied, UpdateService.ApplyPendingSwap(app));
         Assert.Equal(package, await File.ReadAllBytesAsync(app));
+        Assert.True(File.GetUnixFileMode(app).HasFlag(UnixFileMode.UserExecute));
         Assert.False(File.Exists(pending));
         Assert.Equal(UpdateService.UpdateApplyResult.None, UpdateService.ApplyPendingSwap(app));
     }

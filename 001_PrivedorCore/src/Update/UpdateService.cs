@@ -226,6 +226,8 @@ public static class UpdateService
                 pendingPath = besideApplication;
             }
 
+            // The update takes the program's Unix file mode, so it stays executable.
+            var mode = OperatingSystem.IsWindows() ? default : File.GetUnixFileMode(applicationPath);
             try
             {
                 // No backup file is kept. If Replace throws, Move with overwrite is tried. If that
@@ -236,6 +238,8 @@ public static class UpdateService
             {
                 File.Move(pendingPath, applicationPath, overwrite: true);
             }
+            if (!OperatingSystem.IsWindows())
+                File.SetUnixFileMode(applicationPath, mode);
 
             return UpdateApplyResult.Applied;
         }
