@@ -59,8 +59,6 @@ public sealed class X11Tests : IDisposable
 {
     private readonly XScreen _x = new();
 
-    private ulong Window(int x, int y, uint width, uint height, uint rgb, long events = 0) => _x.Window(x, y, width, height, rgb, events);
-
     private static (byte B, byte G, byte R) Pixel(byte[] bgra, int width, int x, int y)
     {
         var i = (y * width + x) * 4;
@@ -70,8 +68,8 @@ public sealed class X11Tests : IDisposable
     [Fact]
     public void Capturer_returns_what_is_drawn_on_each_monitor()
     {
-        Window(100, 100, 200, 100, 0xFF0000);
-        Window(700, 100, 200, 100, 0x0000FF);
+        _x.Window(100, 100, 200, 100, 0xFF0000);
+        _x.Window(700, 100, 200, 100, 0x0000FF);
         var whole = X11Monitors.List()[0];
         using var screen = X11ScreenCapturer.ForMonitor(0);
         Assert.Equal((whole.Width, whole.Height), (screen.Width, screen.Height));
