@@ -529,6 +529,8 @@ public partial class MainWindow : Window
             if (HostToggle.IsChecked == true)
                 SetStatus($"Host a la escucha en {relayHost}:{relayPort}. Mi ID: {_identity.DeviceId}");
             UpdateTray(false);
+            // The chat window belongs to the session, as on the client side.
+            _chatWindow?.Hide();
         });
         _hostService.SessionRequested += PromptSessionAsync;
         _hostService.Start(new HostService.Config(

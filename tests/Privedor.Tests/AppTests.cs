@@ -48,12 +48,14 @@ public class AppTests
         Assert.False(s.Client.CursorImage.IsVisible);
         Assert.True(InsideWindow(s.Client.OpenFilesButton) && InsideWindow(s.Client.DisconnectButton));
         Assert.StartsWith("Sesión de host activa", s.Host.StatusText.Text);
+        Assert.True(Get<HostWindow>(s.Host, "_chatWindow").IsVisible);
 
         Click(s.Client.DisconnectButton);
         await Until(() => s.Client.DashboardPanel.IsVisible && s.Client.ConnectButton.IsEnabled);
         Assert.False(Get<HostWindow>(s.Client, "_sessionWindow").IsVisible);
         await Until(() => s.HostListening && s.HostLog.Contains("Sesión terminada"));
         await Until(() => s.Host.StatusText.Text!.StartsWith("Host a la escucha"));
+        Assert.False(Get<HostWindow>(s.Host, "_chatWindow").IsVisible);
     }
 
     [AvaloniaFact]
