@@ -29,6 +29,7 @@ public sealed class VideoStreamer : IDisposable
     private byte[]? _frozenFrame;
     private volatile bool _privacy;
     private volatile bool _privacyRequested;
+    private readonly object _privacyLock = new();
     private bool _forceKeyframeNext;
     /// <summary>
     /// -1 means no request is pending. Each request is taken with an atomic exchange, so it is
@@ -105,9 +106,12 @@ public sealed class VideoStreamer : IDisposable
         {
             // Disabling takes effect at once. The forced keyframe makes the viewer switch back to
             // live content cleanly.
-            _privacy = false;
-            _privacyRequested = false;
-            _frozenFrame = null;
+            lock (_privacyLock)
+            {
+                _privacy = false;
+                _privacyRequested = false;
+                _frozenFrame = null;
+            }
             _forceKeyframeNext = true;
             PrivacyStateChanged?.Invoke(false);
         }
@@ -150,10 +154,12 @@ public sealed class VideoStreamer : IDisposable
                 Interlocked.Exchange(ref _targetBitrate, pendingBitrate);
             }
 
-            // While private, the frozen frame is re-encoded and the capturer is not polled.
-            if (_privacy && _frozenFrame != null)
+            // While private, the frozen frame is re-encoded and the capturer is not polled. It is
+            // read once, since disabling privacy on another thread clears the field.
+            var frozenFrame = _frozenFrame;
+            if (_privacy && frozenFrame != null)
             {
-                Array.Copy(_frozenFrame, _frameBuffer, _frameBuffer.Length);
+                Array.Copy(frozenFrame, _frameBuffer, _frameBuffer.Length);
             }
             else
             {
@@ -174,15 +180,19 @@ public sealed class VideoStreamer : IDisposable
                     CropRows(buffer, _capturer.Width, _frameBuffer, Width, Height);
                 }
 
-                if (_privacyRequested)
+                // The lock keeps a disable that comes in between from being undone here.
+                lock (_privacyLock)
                 {
-                    // The frozen copy is taken after trimming, so it always matches the buffer
-                    // size.
-                    _frozenFrame = (byte[])_frameBuffer.Clone();
-                    _privacy = true;
-                    _privacyRequested = false;
-                    _forceKeyframeNext = true;
-                    PrivacyStateChanged?.Invoke(true);
+                    if (_privacyRequested)
+                    {
+                        // The frozen copy is taken after trimming, so it always matches the buffer
+                        // size.
+                        _frozenFrame = (byte[])_frameBuffer.Clone();
+                        _privacy = true;
+                        _privacyRequested = false;
+                        _forceKeyframeNext = true;
+                        PrivacyStateChanged?.Invoke(true);
+                    }
                 }
             }
 
