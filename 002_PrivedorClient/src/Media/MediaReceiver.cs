@@ -129,8 +129,11 @@ public sealed class MediaReceiver : IDisposable
         // evitar un "pop" por discontinuidad de fase.
         if (_lastAudioFrameId >= 0)
         {
-            // The gap is capped at five concealed frames; a repeated or older FrameId gives zero
-            // or a negative count, so nothing is concealed.
+            // A repeated or older FrameId arrived late: it is dropped, so it neither plays out of
+            // order nor moves the stored FrameId back.
+            if (frameId <= _lastAudioFrameId)
+                return;
+            // The gap is capped at five concealed frames.
             var lost = (int)Math.Min(frameId - (_lastAudioFrameId + 1), 5);
             for (int i = 0; i < lost; i++)
             {
