@@ -109,8 +109,10 @@ internal sealed class AccountService
         Favorites.Clear();
         History.Clear();
         Devices.Clear();
-        // Save now writes an empty Url, and Load rejects an empty Url, so the next launch starts
-        // signed out.
+        _savedToken = null;
+        _savedPin = null;
+        // Save now writes an empty Url and no token or pin, and Load rejects an empty Url, so the
+        // next launch starts signed out.
         Save();
         Changed?.Invoke();
     }

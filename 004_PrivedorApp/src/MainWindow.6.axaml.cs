@@ -136,6 +136,7 @@ public partial class MainWindow : Window
             // QoS feedback to the host every 500 ms
             var qosTask = Task.Run(async () =>
             {
+                long lastBytes = 0;
                 try
                 {
                     while (!ct.IsCancellationRequested)
@@ -148,9 +149,12 @@ public partial class MainWindow : Window
                         // is sent that tick.
                         if (_udp != null)
                         {
-                            // `LossPermille` is in thousandths, so 25 means 2.5% loss. Bytes are
-                            // converted to kilobits: 250000 bytes gives 250000 * 8 / 1000 = 2000.
-                            var fb = new QosFeedback { LossPermille = _udp.LossPermille, ReceiveKbps = (int)(_udp.GetStats().BytesReceived * 8 / 1000) };
+                            // `LossPermille` is in thousandths, so 25 means 2.5% loss. The bytes
+                            // received since the last tick become a rate: 125000 bytes in 500 ms
+                            // give 125000 * 8 / 500 = 2000 kbps.
+                            var bytes = _udp.GetStats().BytesReceived;
+                            var fb = new QosFeedback { LossPermille = _udp.LossPermille, ReceiveKbps = (int)((bytes - lastBytes) * 8 / 500) };
+                            lastBytes = bytes;
                             await _session.SendAsync(MessageType.Qos, fb.ToByteArray(), ct: ct);
                         }
                     }

@@ -60,7 +60,8 @@ class Program
 
     /// <summary>
     /// Runs in the elevated process. The program is relaunched whether or not the swap succeeded,
-    /// so the user always gets a running copy.
+    /// so the user always gets a running copy; on Windows the desktop shell starts it, so it runs
+    /// with the user's own rights instead of inheriting administrator rights.
     /// </summary>
     private static void ApplyUpdate(string pending, string target)
     {
@@ -83,7 +84,9 @@ class Program
                 if (!OperatingSystem.IsWindows())
                     System.IO.File.SetUnixFileMode(target, mode);
             }
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(target) { UseShellExecute = true });
+            System.Diagnostics.Process.Start(OperatingSystem.IsWindows()
+                ? new System.Diagnostics.ProcessStartInfo(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe")) { ArgumentList = { target } }
+                : new System.Diagnostics.ProcessStartInfo(target) { UseShellExecute = true });
         }
         catch
         {

@@ -38,6 +38,9 @@ public class AccountAppTests
 
         Click(w.LogoutButton);
         await Until(() => w.LoginCard.IsVisible);
+        // Signing out leaves neither the token nor the pin in the saved file.
+        var saved = System.Text.Json.JsonDocument.Parse(File.ReadAllText(Path.Combine(config, "Privedor", "account.json"))).RootElement;
+        Assert.All(new[] { "Token", "Pin" }, name => Assert.Equal(System.Text.Json.JsonValueKind.Null, saved.GetProperty(name).ValueKind));
         w.UserPasswordBox.Text = "mala";
         Click(w.LoginButton);
         await Until(() => w.UserStatusText.Text == "Usuario o contraseña incorrectos");
