@@ -15,6 +15,8 @@ public class CryptoTests
         Assert.Matches("^[0-9]{9}$", first.DeviceId);
         Assert.Equal(first.DeviceId, again.DeviceId);
         Assert.Equal(DeviceIdentity.DeriveDeviceId(first.IdentityPublicKey), first.DeviceId);
+        // The private key file is its owner's alone.
+        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(path));
         var signature = again.Sign("hola"u8);
         Assert.True(first.Verify("hola"u8, signature));
         Assert.False(first.Verify("adios"u8, signature));

@@ -43,12 +43,16 @@ public class FileTransferTests
         Assert.Contains(entries, e => e.Name == "datos.bin" && e.Size == content.Length);
         await Assert.ThrowsAsync<IOException>(() => client.RequestListAsync(Path.Combine(hostDir, "nada")));
 
-        // A partial local copy is resumed: only the missing bytes travel.
+        // A partial local copy is resumed: the transfer starts at its end, and the count reaches the
+        // whole file.
         var local = Path.Combine(clientDir, "copia.bin");
         await File.WriteAllBytesAsync(local, content[..70_000]);
+        var progress = new List<long>();
+        client.ProgressChanged += (_, bytes, _) => progress.Add(bytes);
         var download = await client.DownloadAsync(remote, local);
         Assert.True(download.Success, download.Error);
-        Assert.Equal(130_000, download.Bytes);
+        Assert.Equal(200_000, download.Bytes);
+        Assert.Equal(70_000, progress[0]);
         Assert.Equal(content, await File.ReadAllBytesAsync(local));
 
         var missing = await client.DownloadAsync(Path.Combine(hostDir, "nada.bin"), Path.Combine(clientDir, "x"));
@@ -68,5 +72,7 @@ public class FileTransferTests
         var result = await client.DownloadAsync(remote, Path.Combine(clientDir, "a.txt"));
         Assert.False(result.Success);
         Assert.Equal("Transferencia de archivos no permitida", result.Error);
+        var list = await Assert.ThrowsAsync<IOException>(() => client.RequestListAsync(hostDir));
+        Assert.Equal("Transferencia de archivos no permitida", list.Message);
     }
 }

@@ -101,6 +101,18 @@ public class NetworkingTests
         Assert.True(got.TryTake(out var f3, 5000));
         Assert.Equal([2u, 3u], new[] { f2.Id, f3.Id });
         Assert.Equal(250, b.LossPermille);
+
+        // Frame 4 loses one of its two fragments: once delivery has moved past it, its partial
+        // assembly is let go.
+        relay.Drop = (_, d) => d[3] == 1 && d[10] == 4 && d[5] == 1;
+        a.SendFrame(1, 4, false, RandomNumberGenerator.GetBytes(2000));
+        a.SendFrame(1, 5, false, [5]);
+        await Task.Delay(100);
+        a.SendFrame(1, 6, false, [6]);
+        a.SendFrame(1, 7, false, [7]);
+        for (var id = 5u; id <= 7; id++)
+            Assert.True(got.TryTake(out var f, 5000) && f.Id == id);
+        Assert.Empty(AppHarness.Get<System.Collections.ICollection>(b, "_assemblies"));
     }
 
     [Fact]

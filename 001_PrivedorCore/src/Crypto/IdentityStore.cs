@@ -25,6 +25,13 @@ public static class IdentityStore
         {
             Directory.CreateDirectory(directory);
         }
+        // Off Windows the key is stored as is, so the file is made readable by its owner alone, as
+        // an SSH key is, before the key is written to it.
+        if (!OperatingSystem.IsWindows())
+        {
+            File.Create(filePath).Dispose();
+            File.SetUnixFileMode(filePath, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+        }
         File.WriteAllBytes(filePath, Protect(identity.ExportPrivateKey()));
         return identity;
     }

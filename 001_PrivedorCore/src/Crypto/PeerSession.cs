@@ -28,6 +28,7 @@ public sealed class PeerSession : IDisposable
 
 	private readonly DeviceIdentity _identity;
 	private readonly byte[] _passwordBytes;
+	private byte[]? _passwordHash;
 	private Key? _ephemeral;
 	private byte[]? _peerIdentityPub;
 	private byte[]? _peerEphemeralPub;
@@ -109,17 +110,20 @@ public sealed class PeerSession : IDisposable
 	}
 
 	/// <summary>
-	/// Tag = HMAC-SHA256(master, context || UTF-8 password). Example: the context is 15 label bytes
-	/// plus four 32-byte keys, 143 bytes in all. Password "abc" makes it 146.
+	/// Tag = HMAC-SHA256(master, context || Argon2id(UTF-8 password, salt = context)). Example: the
+	/// context is 15 label bytes plus four 32-byte keys, 143 bytes in all; a password adds its
+	/// 32-byte Argon2id hash, 175 bytes. The slow hash, salted per session, makes each guess at a
+	/// captured tag cost a full Argon2id run.
 	/// </summary>
 	private byte[] ComputeVerificationTag()
 	{
 		byte[] readyContext = _keyContext!;
 		if (_passwordBytes.Length == 0)
 			return HMACSHA256.HashData(_master!, readyContext);
-		byte[] bound = new byte[readyContext.Length + _passwordBytes.Length];
+		_passwordHash ??= PasswordHasher.HashPassword(Encoding.UTF8.GetString(_passwordBytes), readyContext);
+		byte[] bound = new byte[readyContext.Length + _passwordHash.Length];
 		readyContext.CopyTo(bound, 0);
-		_passwordBytes.CopyTo(bound, readyContext.Length);
+		_passwordHash.CopyTo(bound, readyContext.Length);
 		return HMACSHA256.HashData(_master!, bound);
 	}
 

@@ -2,6 +2,7 @@ using System.Buffers.Binary;
 using System.IO;
 using System.Security.Cryptography;
 using System.Collections.Concurrent;
+using System.Runtime.CompilerServices;
 using Google.Protobuf;
 using Google.Protobuf.Collections;
 using Privedor.Core.Networking;
@@ -20,7 +21,7 @@ public sealed class FileTransferService
     private readonly SessionPermissions _permissions;
     private readonly Action<string>? _log;
     private readonly ConcurrentDictionary<uint, TransferState> _transfers = new();
-    private TaskCompletionSource<FileListResponse>? _pendingList;
+    private readonly ConcurrentDictionary<string, TaskCompletionSource<FileListResponse>> _pendingLists = new();
     private uint _nextId;
 
     public FileTransferService(SecureSession session, string downloadDirectory, SessionPermissions? permissions = null, Action<string>? log = null)
@@ -49,6 +50,9 @@ public sealed class FileTransferService
         {
             throw new InvalidOperationException("Id de transferencia duplicado");
         }
+        // A cancel ends the transfer as a failure, so its file is closed and its state let go
+        // before the cancel is thrown. The lock keeps it from closing the file under a chunk.
+        using var cancel = ct.Register(() => { lock (this) state.FinishFailure("Transferencia cancelada"); });
 
         await _session.SendAsync(MessageType.FileControl, new FileControlMessage
         {
@@ -61,7 +65,8 @@ public sealed class FileTransferService
             }
         }.ToByteArray(), ct: ct);
 
-        var result = await state.Done.Task.WaitAsync(ct);
+        var result = await state.Done.Task;
+        ct.ThrowIfCancellationRequested();
         TransferCompleted?.Invoke(transferId, result.Success, result.Error);
         return result;
     }
@@ -83,6 +88,9 @@ public sealed class FileTransferService
         {
             throw new InvalidOperationException("Id de transferencia duplicado");
         }
+        // A cancel ends the transfer as a failure, so its state is let go before the cancel is
+        // thrown.
+        using var cancel = ct.Register(() => state.FinishFailure("Transferencia cancelada"));
 
         await _session.SendAsync(MessageType.FileControl, new FileControlMessage
         {
@@ -95,15 +103,16 @@ public sealed class FileTransferService
             }
         }.ToByteArray(), ct: ct);
 
-        var result = await state.Done.Task.WaitAsync(ct);
+        var result = await state.Done.Task;
+        ct.ThrowIfCancellationRequested();
         TransferCompleted?.Invoke(transferId, result.Success, result.Error);
         return result;
     }
 
     public async Task<IReadOnlyList<FileEntry>> RequestListAsync(string path, CancellationToken ct = default)
     {
-        var pending = new TaskCompletionSource<FileListResponse>(TaskCreationOptions.RunContinuationsAsynchronously);
-        _pendingList = pending;
+        // Responses carry the requested path, so each request waits for its own path's answer.
+        var pending = _pendingLists.GetOrAdd(path, _ => new TaskCompletionSource<FileListResponse>(TaskCreationOptions.RunContinuationsAsynchronously));
 
         await _session.SendAsync(MessageType.FileControl, new FileControlMessage
         {
@@ -121,6 +130,7 @@ public sealed class FileTransferService
 
     private void Remove(uint id) => _transfers.TryRemove(id, out _);
 
+    [MethodImpl(MethodImplOptions.Synchronized)]
     private void HandleChunk(byte[] data)
     {
         var chunk = FileChunk.Parser.ParseFrom(data);
@@ -170,7 +180,8 @@ public sealed class FileTransferService
                     HandleListRequest(message.ListRequest);
                     break;
                 case FileControlMessage.MsgOneofCase.ListResponse:
-                    _pendingList?.TrySetResult(message.ListResponse);
+                    if (_pendingLists.TryRemove(message.ListResponse.Path, out var pendingList))
+                        pendingList.TrySetResult(message.ListResponse);
                     break;
             }
         }
@@ -396,7 +407,12 @@ public sealed class FileTransferService
         var response = new FileListResponse { Path = request.Path };
         try
         {
-            if (!Directory.Exists(request.Path))
+            // A listing shows the host's files too, so it needs the same permission as a transfer.
+            if (!_permissions.AllowFileTransfer)
+            {
+                response.Error = "Transferencia de archivos no permitida";
+            }
+            else if (!Directory.Exists(request.Path))
             {
                 response.Error = "El directorio no existe";
             }
@@ -487,6 +503,8 @@ public sealed class FileTransferService
                     _stream.SetLength(StartOffset);
                 }
                 _stream.Position = StartOffset;
+                // The bytes already in the file count, so a resumed transfer reaches the total.
+                Bytes = StartOffset;
             }
             return _stream;
         }

@@ -160,9 +160,17 @@ public sealed class UdpMediaChannel : IDisposable
             while (!_cts.IsCancellationRequested)
             {
                 await Task.Delay(TimeSpan.FromSeconds(4), _cts.Token);
-                // Every 4 s this sends both the hello and an encrypted probe.
-                SendHello();
-                SendProbe();
+                // Every 4 s this sends both the hello and an encrypted probe. A failed send, as in a
+                // short network change, is kept as the last error and the next tick tries again.
+                try
+                {
+                    SendHello();
+                    SendProbe();
+                }
+                catch (SocketException ex)
+                {
+                    _lastError = ex;
+                }
             }
         }
         catch (OperationCanceledException) { }
@@ -288,6 +296,15 @@ public sealed class UdpMediaChannel : IDisposable
         if (assembly.TryComplete(out var frame))
         {
             _assemblies.TryRemove(key, out _);
+            // Partial frames older than the next one awaited would be dropped as late, so they are
+            // let go instead of waiting for fragments that were lost.
+            lock (_sync)
+            {
+                if (_nextFrame.TryGetValue(stream, out var next))
+                    foreach (var stale in _assemblies.Keys)
+                        if (stale >> 32 == stream && (uint)stale < next)
+                            _assemblies.TryRemove(stale, out _);
+            }
             DeliverOrdered(stream, frameId, frame!);
         }
     }
