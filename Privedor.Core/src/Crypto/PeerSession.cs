@@ -60,14 +60,14 @@ public sealed class PeerSession : IDisposable
 	public KeyExchange CreateKeyExchange()
 	{
 		EnsureEphemeral();
-		byte[] public_ = _ephemeral!.PublicKey.Export(KeyBlobFormat.RawPublicKey);
+		byte[] ephemeralPublicKey = _ephemeral!.PublicKey.Export(KeyBlobFormat.RawPublicKey);
 		return new KeyExchange
 		{
 			DeviceId = _identity.DeviceId,
 			DeviceName = _identity.DeviceName,
 			IdentityPublicKey = ByteString.CopyFrom(_identity.IdentityPublicKey),
-			EphemeralPublicKey = ByteString.CopyFrom(public_),
-			Signature = ByteString.CopyFrom(_identity.Sign(public_))
+			EphemeralPublicKey = ByteString.CopyFrom(ephemeralPublicKey),
+			Signature = ByteString.CopyFrom(_identity.Sign(ephemeralPublicKey))
 		};
 	}
 
@@ -185,12 +185,12 @@ public sealed class PeerSession : IDisposable
 
 	private void DeriveKeys()
 	{
-		byte[] my_ = _ephemeral!.PublicKey.Export(KeyBlobFormat.RawPublicKey);
+		byte[] myEphemeralPublicKey = _ephemeral!.PublicKey.Export(KeyBlobFormat.RawPublicKey);
 		// Plaintext export is needed to feed the raw secret into HKDF.
 		SharedSecretCreationParameters parameters = new() { ExportPolicy = KeyExportPolicies.AllowPlaintextExport };
 		using SharedSecret shared = KaAlg.Agree(_ephemeral, PublicKey.Import(KaAlg, _peerEphemeralPub!, KeyBlobFormat.RawPublicKey), parameters)!;
 		byte[] raw = shared.Export(SharedSecretBlobFormat.RawSharedSecret);
-		_keyContext = BuildKeyContext(_identity.IdentityPublicKey, _peerIdentityPub!, my_, _peerEphemeralPub!);
+		_keyContext = BuildKeyContext(_identity.IdentityPublicKey, _peerIdentityPub!, myEphemeralPublicKey, _peerEphemeralPub!);
 		_master = HKDF.DeriveKey(HashAlgorithmName.SHA256, raw, 32, null, _keyContext);
 		byte[] sendKey = HKDF.DeriveKey(HashAlgorithmName.SHA256, _master, 32, null, Encoding.UTF8.GetBytes(SendInfo));
 		byte[] recvKey = HKDF.DeriveKey(HashAlgorithmName.SHA256, _master, 32, null, Encoding.UTF8.GetBytes(RecvInfo));

@@ -39,7 +39,7 @@ public sealed class SecureSession : IDisposable
                 // Frames that are not data frames and arrive before SessionReady are skipped, not
                 // treated as errors.
                 var ready = await ReadDataFrameAsync(stream, ct);
-                if (!peer.TryDecrypt(ready, out var rm, out var rp) || rm != MessageType.SessionReady || !peer.VerifySessionReady(rp))
+                if (!peer.TryDecrypt(ready, out var messageType, out var payload) || messageType != MessageType.SessionReady || !peer.VerifySessionReady(payload))
                     throw new ProtocolException("Handshake E2E fallido (iniciador)");
                 await SendFrameAsync(stream, peer.Encrypt(MessageType.SessionReady, peer.CreateSessionReady()), ct);
             }
@@ -49,7 +49,7 @@ public sealed class SecureSession : IDisposable
                 await WriteKeyExchangeAsync(stream, peer.CreateKeyExchange(), ct);
                 await SendFrameAsync(stream, peer.Encrypt(MessageType.SessionReady, peer.CreateSessionReady()), ct);
                 var ready = await ReadDataFrameAsync(stream, ct);
-                if (!peer.TryDecrypt(ready, out var rm, out var rp) || rm != MessageType.SessionReady || !peer.VerifySessionReady(rp))
+                if (!peer.TryDecrypt(ready, out var messageType, out var payload) || messageType != MessageType.SessionReady || !peer.VerifySessionReady(payload))
                     throw new ProtocolException("Handshake E2E fallido (respondedor)");
             }
 

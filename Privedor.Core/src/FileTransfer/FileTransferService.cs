@@ -253,9 +253,8 @@ public sealed class FileTransferService
 
     private async Task RespondAsReceiverAsync(FileTransferRequest request)
     {
-        const Role downloadRole = Role.Receiver;
         var target = Path.Combine(_downloadDirectory, SafeFileName(request.RemotePath));
-        var state = new TransferState(request.TransferId, downloadRole, target, request.StartOffset, Remove);
+        var state = new TransferState(request.TransferId, Role.Receiver, target, request.StartOffset, Remove);
         if (!_transfers.TryAdd(request.TransferId, state))
         {
             await _session.SendAsync(MessageType.FileControl, new FileControlMessage

@@ -40,14 +40,14 @@ public static class PeerHandshake
 		byte[] responderReady = responder.CreateSessionReady();
 		await responder.Encrypt(MessageType.SessionReady, responderReady).WriteAsync(responderStream, ct);
 		Frame initiatorFrame = await Frame.ReadAsync(initiatorStream, ct);
-		if (!initiator.TryDecrypt(initiatorFrame, out MessageType ignoredInitiator, out byte[] initiatorPayload)
+		if (!initiator.TryDecrypt(initiatorFrame, out _, out byte[] initiatorPayload)
 			|| !initiator.VerifySessionReady(initiatorPayload))
 			throw new ProtocolException("El iniciador no pudo verificar el handshake E2E");
 
 		byte[] initiatorReady = initiator.CreateSessionReady();
 		await initiator.Encrypt(MessageType.SessionReady, initiatorReady).WriteAsync(initiatorStream, ct);
 		Frame responderFrame = await Frame.ReadAsync(responderStream, ct);
-		if (!responder.TryDecrypt(responderFrame, out MessageType ignoredResponder, out byte[] responderPayload)
+		if (!responder.TryDecrypt(responderFrame, out _, out byte[] responderPayload)
 			|| !responder.VerifySessionReady(responderPayload))
 			throw new ProtocolException("El responder no pudo verificar el handshake E2E");
 

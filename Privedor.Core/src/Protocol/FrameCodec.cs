@@ -2,6 +2,11 @@ using System.Buffers.Binary;
 
 namespace Privedor.Core.Protocol;
 
+public sealed class ProtocolException : Exception
+{
+    public ProtocolException(string message) : base(message) { }
+}
+
 /// <summary>
 /// Framing binario del protocolo Privedor.
 ///
@@ -13,11 +18,6 @@ namespace Privedor.Core.Protocol;
 ///   bytes 8-11 : sequence id
 ///   bytes 12-15: payload length
 /// </summary>
-public sealed class ProtocolException : Exception
-{
-    public ProtocolException(string message) : base(message) { }
-}
-
 public static class FrameCodec
 {
     /// <summary>

@@ -118,15 +118,15 @@ public sealed class UdpMediaChannel : IDisposable
         }
 
         // Only the low 32 bits are sent, so ids wrap after 2^32 frames.
-        uint frameIdU = unchecked((uint)frameId);
+        uint wireFrameId = unchecked((uint)frameId);
 
         for (int i = 0; i < fragmentCount; i++)
-            SendDatagram(stream, (byte)i, (byte)fragmentCount, frameIdU, length,
+            SendDatagram(stream, (byte)i, (byte)fragmentCount, wireFrameId, length,
                 keyframe ? FlagKeyframe : (byte)0, fragments[i]);
 
         // Parity is sent last with index 0. The receiver tells it apart only by FlagParity.
         if (parity is not null)
-            SendDatagram(stream, 0, (byte)fragmentCount, frameIdU, length, FlagParity,
+            SendDatagram(stream, 0, (byte)fragmentCount, wireFrameId, length, FlagParity,
                 parity);
     }
 
@@ -241,7 +241,7 @@ public sealed class UdpMediaChannel : IDisposable
     private void ProcessDatagram(byte[] datagram)
     {
         // A datagram shorter than the header plus the 16-byte tag cannot be valid.
-        if (datagram.Length < HeaderSize + 16)
+        if (datagram.Length < HeaderSize + Aead.TagSize)
             return;
         if (datagram[0] != (byte)'N' || datagram[1] != (byte)'U')
             return;
@@ -284,7 +284,7 @@ public sealed class UdpMediaChannel : IDisposable
         if ((flags & FlagParity) != 0)
         {
             // Paridad: recupera el único fragmento faltante, si lo hay.
-            assembly.TryRecover(payload);
+            assembly.SetParity(payload);
         }
         else
         {
@@ -326,7 +326,7 @@ public sealed class UdpMediaChannel : IDisposable
             if (!_nextFrame.TryGetValue(stream, out var next))
             {
                 _nextFrame[stream] = frameId + 1;
-                _onFrame(stream, frameId, payload);
+                OnFrame(stream, frameId, payload);
                 FlushBuffered(stream);
                 return;
             }
@@ -334,7 +334,7 @@ public sealed class UdpMediaChannel : IDisposable
             if (frameId == next)
             {
                 _nextFrame[stream] = frameId + 1;
-                _onFrame(stream, frameId, payload);
+                OnFrame(stream, frameId, payload);
                 FlushBuffered(stream);
                 return;
             }
@@ -367,7 +367,7 @@ public sealed class UdpMediaChannel : IDisposable
         {
             pending.Remove(next);
             _nextFrame[stream] = next + 1;
-            _onFrame(stream, next, payload);
+            OnFrame(stream, next, payload);
             next++;
         }
 
@@ -402,7 +402,7 @@ public sealed class UdpMediaChannel : IDisposable
         }
     }
 
-    private void _onFrame(byte stream, uint frameId, byte[] payload)
+    private void OnFrame(byte stream, uint frameId, byte[] payload)
     {
         Interlocked.Increment(ref _framesDelivered);
         Interlocked.Add(ref _bytesReceived, payload.Length);
@@ -432,7 +432,7 @@ public sealed class UdpMediaChannel : IDisposable
 
     private static byte[] MakeNonce(long sequence)
     {
-        var nonce = new byte[12];
+        var nonce = new byte[Aead.NonceSize];
         BinaryPrimitives.WriteUInt64BigEndian(nonce.AsSpan(4), (ulong)sequence);
         return nonce;
     }
@@ -476,7 +476,7 @@ public sealed class UdpMediaChannel : IDisposable
             Interlocked.Increment(ref _received);
         }
 
-        public void TryRecover(byte[] parity) => _parity = parity;
+        public void SetParity(byte[] parity) => _parity = parity;
 
         public bool TryComplete(out byte[] payload)
         {
