@@ -2,6 +2,7 @@ using Concentus;
 using Concentus.Enums;
 using Google.Protobuf;
 using Privedor.Client.Video;
+using Privedor.Core.Media;
 using Privedor.Core.Networking;
 using Privedor.Core.Protocol;
 using Privedor.Core.Protocol.Audio;
@@ -44,13 +45,13 @@ public sealed class MediaReceiver : IDisposable
     /// sin AudioFrame/VideoFrame de Protobuf y se conserva header.Sequence para
     /// detectar pérdidas y aplicar concealment.
     /// </summary>
-    public void AttachUdp(Privedor.Core.Media.UdpMediaChannel channel)
+    public void AttachUdp(UdpMediaChannel channel)
     {
         channel.FrameReceived += (stream, frameId, payload) =>
         {
-            // Stream 1 is video and stream 2 is audio; any other stream id is ignored.
-            if (stream == 1) HandleVideoUdp(payload);
-            else if (stream == 2) HandleAudioUdp(payload, frameId);
+            // Any stream other than video and audio is ignored.
+            if (stream == UdpMediaChannel.StreamVideo) HandleVideoUdp(payload);
+            else if (stream == UdpMediaChannel.StreamAudio) HandleAudioUdp(payload, frameId);
         };
     }
 
