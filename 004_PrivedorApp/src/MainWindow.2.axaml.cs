@@ -136,8 +136,8 @@ public partial class MainWindow : Window
         };
         // Each list shows its rows through the view built in code, which carries the row's buttons.
         HistoryList.ItemTemplate = new FuncDataTemplate<HistoryRow>((_, _) => CreateHistoryItemView());
-        RecentList.ItemsPanel = new FuncTemplate<Panel?>(BuildFavoriteListPanel);
-        RecentList.ItemTemplate = new FuncDataTemplate<FavoriteRow>((_, _) => BuildFavoriteCard());
+        FavoritesList.ItemsPanel = new FuncTemplate<Panel?>(BuildFavoriteListPanel);
+        FavoritesList.ItemTemplate = new FuncDataTemplate<FavoriteRow>((_, _) => BuildFavoriteCard());
         DeviceList.ItemsPanel = new FuncTemplate<Panel?>(BuildDeviceListPanel);
         DeviceList.ItemTemplate = new FuncDataTemplate<DeviceRow>((_, _) => BuildDeviceCard());
         RefreshAccountViews();
@@ -437,8 +437,8 @@ public partial class MainWindow : Window
 
             using (var locked = _bitmap.Lock())
             {
-                var rowBytes = (int)frame.Width * 4;
-                for (var y = 0; y < (int)frame.Height; y++)
+                var rowBytes = frame.Width * 4;
+                for (var y = 0; y < frame.Height; y++)
                 {
                     // Each row is copied on its own because the locked bitmap's row stride can be
                     // wider than Width * 4; the source rows are packed tightly. For example, 1920

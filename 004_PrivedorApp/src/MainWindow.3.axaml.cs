@@ -275,7 +275,7 @@ public partial class MainWindow : Window
             : "Inicia sesión para ver el historial de sesiones.";
 
         // Favoritos (referencias solo para conectar).
-        RecentList.ItemsSource = _account.Favorites
+        FavoritesList.ItemsSource = _account.Favorites
             .Select(f => new FavoriteRow(string.IsNullOrWhiteSpace(f.Name) ? f.DeviceId : f.Name, f.DeviceId))
             .ToList();
         FavoritesEmptyText.IsVisible = _account.Favorites.Count == 0;
@@ -352,7 +352,6 @@ public partial class MainWindow : Window
     /// <summary>Inicia sesión o crea la cuenta (según el modo) e inscribe este equipo.</summary>
     private async System.Threading.Tasks.Task AccountLoginAsync(bool register)
     {
-        string url = _accountUrl;
         string username = (UsernameBox.Text ?? string.Empty).Trim();
         string password = UserPasswordBox.Text ?? string.Empty;
         // Both fields must be non-empty before buttons are disabled, so early return leaves them
@@ -369,9 +368,9 @@ public partial class MainWindow : Window
         try
         {
             if (register)
-                await _account.RegisterAsync(url, username, (EmailBox.Text ?? string.Empty).Trim(), password, _relayFingerprint, _insecure);
+                await _account.RegisterAsync(_accountUrl, username, (EmailBox.Text ?? string.Empty).Trim(), password, _relayFingerprint, _insecure);
             else
-                await _account.LoginAsync(url, username, password, _relayFingerprint, _insecure);
+                await _account.LoginAsync(_accountUrl, username, password, _relayFingerprint, _insecure);
             UserStatusText.Text = "Sesión iniciada.";
             // The device is registered only after login succeeds; a failure in registration is
             // shown by the catch like a login error.
@@ -391,7 +390,6 @@ public partial class MainWindow : Window
     /// <summary>Valida la cuenta nueva con el código recibido por correo.</summary>
     private async System.Threading.Tasks.Task AccountVerifyAsync()
     {
-        string url = _accountUrl;
         string user = (UsernameBox.Text ?? string.Empty).Trim();
         string code = (UserCodeBox.Text ?? string.Empty).Trim();
         if (user.Length == 0 || code.Length == 0)
@@ -405,7 +403,7 @@ public partial class MainWindow : Window
         {
             // Verification can happen before any login, so the account client is created for the
             // configured URL first.
-            await _account.EnsureClientAsync(url, _relayFingerprint, _insecure);
+            await _account.EnsureClientAsync(_accountUrl, _relayFingerprint, _insecure);
             await _account.VerifyEmailAsync(user, code);
             UserStatusText.Text = "Cuenta verificada.";
         }

@@ -139,7 +139,7 @@ public partial class MainWindow : Window
         // A "--update-url" flag with no value after it falls back to the default address.
         var index = Array.IndexOf(args, "--update-url");
         if (index >= 0 && index + 1 < args.Length) return args[index + 1];
-        return "https://downloads.example/updates/manifest.json";
+        return UpdateSettings.ManifestUrl;
     }
 
     /// <summary>Instala la actualización pendiente (descargándola y

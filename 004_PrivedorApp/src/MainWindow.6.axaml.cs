@@ -153,9 +153,9 @@ public partial class MainWindow : Window
                             // received since the last tick become a rate: 125000 bytes in 500 ms
                             // give 125000 * 8 / 500 = 2000 kbps.
                             var bytes = _udp.GetStats().BytesReceived;
-                            var fb = new QosFeedback { LossPermille = _udp.LossPermille, ReceiveKbps = (int)((bytes - lastBytes) * 8 / 500) };
+                            var feedback = new QosFeedback { LossPermille = _udp.LossPermille, ReceiveKbps = (int)((bytes - lastBytes) * 8 / 500) };
                             lastBytes = bytes;
-                            await _session.SendAsync(MessageType.Qos, fb.ToByteArray(), ct: ct);
+                            await _session.SendAsync(MessageType.Qos, feedback.ToByteArray(), ct: ct);
                         }
                     }
                 }
@@ -214,7 +214,7 @@ public partial class MainWindow : Window
     {
         var border = new Border
         {
-            Background = new SolidColorBrush(Color.FromUInt32(0xFF0B1B31)),
+            Background = new SolidColorBrush(Color.FromUInt32(CardBackgroundColor)),
             BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(12),
             Padding = new Thickness(12),

@@ -35,8 +35,8 @@ class Program
             if (string.IsNullOrEmpty(target)) return;
             // Only the NeedsElevation result leads to a relaunch; every other result, including
             // success, continues into the normal startup.
-            var r = UpdateService.ApplyPendingSwap(target);
-            if (r != UpdateService.UpdateApplyResult.NeedsElevation) return;
+            var result = UpdateService.ApplyPendingSwap(target);
+            if (result != UpdateService.UpdateApplyResult.NeedsElevation) return;
             var pending = UpdateService.PendingUpdatePath();
             try
             {

@@ -70,7 +70,7 @@ public class AccountAppTests
         Click(s.Client.NavRecentButton);
         var row = s.Client.HistoryList.Items.Cast<HistoryRow>().Single();
         Click(RowButton(s.Client.HistoryList, row, "Favorito"));
-        await Until(() => s.Client.RecentList.ItemCount == 1);
+        await Until(() => s.Client.FavoritesList.ItemCount == 1);
         Assert.Equal(s.HostId, Assert.Single((await ServerProfileAsync(s.Server, "ana")).Favorites).DeviceId);
 
         Set(s.Client, "_remoteWidth", 0);
@@ -94,21 +94,21 @@ public class AccountAppTests
         w.FavoriteIdBox.Text = "123456789";
         w.PeerNameBox.Text = "Oficina";
         Click(w.SavePeerButton);
-        await Until(() => w.RecentList.ItemCount == 1 && w.FavoriteIdBox.Text == "");
+        await Until(() => w.FavoritesList.ItemCount == 1 && w.FavoriteIdBox.Text == "");
         w.FavoriteIdBox.Text = "987654321";
         Click(w.SavePeerButton);
-        await Until(() => w.RecentList.ItemCount == 2);
+        await Until(() => w.FavoritesList.ItemCount == 2);
         Assert.Equal(["987654321 (987654321)", "Oficina (123456789)"], w.AddressBookBox.Items.Cast<string>());
 
         w.AddressBookBox.SelectedIndex = 1;
         Assert.Equal("123456789", w.RemoteIdBox.Text);
-        var office = w.RecentList.Items.Cast<FavoriteRow>().Single(r => r.Name == "Oficina");
+        var office = w.FavoritesList.Items.Cast<FavoriteRow>().Single(r => r.Name == "Oficina");
         w.RemoteIdBox.Text = "";
-        Click(RowButton(w.RecentList, office, "↗  Conectar"));
+        Click(RowButton(w.FavoritesList, office, "↗  Conectar"));
         await Until(() => w.StatusText.Text == "Error: El equipo 123456789 no está conectado");
 
-        Click(RowButton(w.RecentList, office, "✕"));
-        await Until(() => w.RecentList.ItemCount == 1);
+        Click(RowButton(w.FavoritesList, office, "✕"));
+        await Until(() => w.FavoritesList.ItemCount == 1);
         Assert.Equal("987654321", Assert.Single((await ServerProfileAsync(server, "luis")).Favorites).DeviceId);
         w.Close();
     }

@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace Privedor.App;
-
-public partial class MainWindow : Window
-{
-}
