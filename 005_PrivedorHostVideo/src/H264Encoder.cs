@@ -158,9 +158,9 @@ public sealed unsafe class H264Encoder : IDisposable
 
         // linesize can exceed the plane width because of 32-byte alignment, so planes are copied
         // row by row.
-        CopyToPlane(_y, (byte*)_frame->data[0], _frame->linesize[0], _width, _height);
-        CopyToPlane(_u, (byte*)_frame->data[1], _frame->linesize[1], _width / 2, _height / 2);
-        CopyToPlane(_v, (byte*)_frame->data[2], _frame->linesize[2], _width / 2, _height / 2);
+        CopyToPlane(_y, _frame->data[0], _frame->linesize[0], _width, _height);
+        CopyToPlane(_u, _frame->data[1], _frame->linesize[1], _width / 2, _height / 2);
+        CopyToPlane(_v, _frame->data[2], _frame->linesize[2], _width / 2, _height / 2);
 
         // pts counts frames in the 1/fps time base.
         _frame->pts = _frameId;

@@ -219,7 +219,7 @@ public sealed class VideoStreamer : IDisposable
             // Video por UDP si el canal media está activo; si no, por el canal de control.
             if (_udp != null)
             {
-                _udp.SendFrame(1, frameId, encoded.Keyframe, encoded.Payload);
+                _udp.SendFrame(UdpMediaChannel.StreamVideo, frameId, encoded.Keyframe, encoded.Payload);
             }
             else
             {
